@@ -1,0 +1,24 @@
+using Confluent.Kafka;
+using KafkaMagic.Core.Connector.Interfaces;
+using KafkaMagic.Core.Types.Interfaces;
+using KafkaMagic.Core.Types.Query;
+using System.Collections.Generic;
+namespace KafkaMagic.Core.Connector
+{
+    /// <summary>
+    /// Per-consumer buffer of consumed results, with a flag marking when the consumer reached the
+    /// end of its range.
+    /// </summary>
+    internal class ConsumerBuffer<T>
+    {
+        public IConsumer<byte[], T> Consumer { get; set; }
+        public IMessageFilter Filter { get; set; }
+        public SearchBoundaries SearchBoundaries { get; set; }
+        /// <summary>
+        /// Starts empty rather than null, so callers can append without a check.
+        /// </summary>
+        public List<ConsumeResult<byte[], T>> ResultsBuffer { get; set; } = new List<ConsumeResult<byte[], T>>();
+        public bool Eof { get; set; }
+    }
+
+}

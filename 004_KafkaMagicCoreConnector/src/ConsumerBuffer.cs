@@ -1,0 +1,20 @@
+using Confluent.Kafka;
+using KafkaMagic.Core.Types.Interfaces;
+using KafkaMagic.Core.Types.Query;
+
+namespace KafkaMagic.Core.Connector;
+
+/// <summary>
+/// Per-consumer search state; ResultsBuffer starts empty and Eof starts false, so a fresh buffer
+/// always reads as not yet exhausted.
+/// </summary>
+internal class ConsumerBuffer
+{
+    public IConsumer<byte[], byte[]> Consumer { get; set; }
+    public IMessageFilter Filter { get; set; }
+    public SearchBoundaries SearchBoundaries { get; set; }
+    public bool Eof { get; set; } = false;
+    public long? StartOffsetIncl { get; set; }
+    public long? EndOffsetIncl { get; set; }
+    public List<ConsumeResult<byte[], byte[]>> ResultsBuffer { get; set; } = new List<ConsumeResult<byte[], byte[]>>();
+}

@@ -1,0 +1,15 @@
+namespace KafkaMagic.Core.Types.Automation
+{
+    public class PublishingOptions
+    {
+        /// <summary>
+        /// Every option is nullable, so an unset value is left to the publishing code to default.
+        /// </summary>
+        public int? SchemaId { get; set; }
+        public string? SchemaSubject { get; set; }
+        public string? SubjectNameStrategy { get; set; }
+        public int? PartitionId { get; set; }
+        public string? CompressionType { get; set; }
+        public int? CompressionLevel { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace KafkaMagic.Core.Types.Config;
+
+public enum PartitionAssignmentStrategy
+{
+    /// <summary>
+    /// Strategy the consumer group uses to spread partitions.
+    /// </summary>
+    Range,
+    RoundRobin
+}

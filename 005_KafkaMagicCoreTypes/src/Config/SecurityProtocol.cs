@@ -1,0 +1,16 @@
+namespace KafkaMagic.Core.Types.Config;
+
+/// <summary>
+/// Protocol used to communicate with brokers.
+/// Defaults to Plaintext.
+/// </summary>
+public enum SecurityProtocol
+{
+    /// <summary>
+    /// The Sasl values combine SASL authentication with plain or TLS transport.
+    /// </summary>
+    Plaintext,
+    Ssl,
+    SaslPlaintext,
+    SaslSsl
+}

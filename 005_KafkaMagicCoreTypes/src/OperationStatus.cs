@@ -1,0 +1,11 @@
+namespace KafkaMagic.Core.Types;
+
+/// <summary>
+/// Warning marks validation problems, Failed marks errors.
+/// </summary>
+public  enum OperationStatus
+{
+    Success,
+    Warning,
+    Failed
+}
