@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.ComponentModel.DataAnnotations;
 using Confluent.SchemaRegistry;
 using KafkaMagic.Core.Connector.Interfaces;
 using KafkaMagic.Core.Types;
@@ -15,6 +16,7 @@ using KafkaMagic.Core.Types.Query;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Avro;
+using Utils = KafkaMagic.Core.Types.Utils;
 
 namespace KafkaMagic.Core.Connector
 {

@@ -14,4 +14,15 @@ namespace KafkaMagic.Core.Connector
         public ConsumeResult<byte[], byte[]> Result { get; set; }
         public int PartitionId { get; set; }
     }
+
+    /// <summary>
+    /// Holds one consumed message together with the consumer, filter and partition it came from.
+    /// </summary>
+    internal class BufferedResult<T>
+    {
+        public IConsumer<byte[], T> Consumer { get; set; }
+        public IMessageFilter Filter { get; set; }
+        public ConsumeResult<byte[], T> Result { get; set; }
+        public int PartitionId { get; set; } 
+    }
 }

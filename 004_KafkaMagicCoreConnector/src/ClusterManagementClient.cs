@@ -13,6 +13,7 @@ using KafkaMagic.Core.Connector.SchemaClient;
 using KafkaMagic.Core.Types;
 using KafkaMagic.Core.Types.Cluster;
 using KafkaMagic.Core.Types.Config;
+using SchemaType = Confluent.SchemaRegistry.SchemaType;
 
 namespace KafkaMagic.Core.Connector;
 

@@ -18,3 +18,19 @@ internal class ConsumerBuffer
     public long? EndOffsetIncl { get; set; }
     public List<ConsumeResult<byte[], byte[]>> ResultsBuffer { get; set; } = new List<ConsumeResult<byte[], byte[]>>();
 }
+
+/// <summary>
+/// Per-consumer buffer of consumed results, with a flag marking when the consumer reached the
+/// end of its range.
+/// </summary>
+internal class ConsumerBuffer<T>
+{
+    public IConsumer<byte[], T> Consumer { get; set; }
+    public IMessageFilter Filter { get; set; }
+    public SearchBoundaries SearchBoundaries { get; set; }
+    /// <summary>
+    /// Starts empty rather than null, so callers can append without a check.
+    /// </summary>
+    public List<ConsumeResult<byte[], T>> ResultsBuffer { get; set; } = new List<ConsumeResult<byte[], T>>();
+    public bool Eof { get; set; }
+}

@@ -13,6 +13,8 @@ using CompressionType = KafkaMagic.Core.Types.Query.CompressionType;
 using PartitionAssignmentStrategy = Confluent.Kafka.PartitionAssignmentStrategy;
 using SaslMechanism = Confluent.Kafka.SaslMechanism;
 using SecurityProtocol = Confluent.Kafka.SecurityProtocol;
+using AutoOffsetReset = Confluent.Kafka.AutoOffsetReset;
+using Metadata = Confluent.Kafka.Metadata;
 
 namespace KafkaMagic.Core.Connector
 {

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using CompressionType = KafkaMagic.Core.Types.Query.CompressionType;
 
 namespace KafkaMagic.Core.Connector
 {

@@ -1,5 +1,6 @@
 using Confluent.Kafka;
 using KafkaMagic.Core.Connector.Interfaces;
+using KafkaMagic.Core.Types.Cluster;
 using KafkaMagic.Core.Types.Config;
 using KafkaMagic.Core.Types.Query;
 using System;
@@ -27,7 +28,7 @@ namespace KafkaMagic.Core.Connector
                     .Build();
         }
 
-        public Task PublishAsync(string messageJson, byte[] key = null, IDictionary<string, byte[]> messageHeaders = null, int? partitionId = null)
+        public Task PublishAsync(string messageJson, byte[] key = null, IEnumerable<MessageHeader> messageHeaders = null, int? partitionId = null, Confluent.SchemaRegistry.RegisteredSchema schema = null, SubjectNameStrategyEx subjectNameStrategy = SubjectNameStrategyEx.Topic)
         {
             // With a partition given, the message goes to exactly that partition; otherwise the
             // producer's partitioner chooses one, using the key if present.

@@ -6,6 +6,7 @@ using KafkaMagic.Core.Types.Query;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using CompressionType = KafkaMagic.Core.Types.Query.CompressionType;
 
 namespace KafkaMagic.Core.Connector
 {

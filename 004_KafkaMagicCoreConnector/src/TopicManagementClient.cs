@@ -12,6 +12,7 @@ using Newtonsoft.Json.Linq;
 using NJsonSchema;
 using System.Net;
 using System.Text;
+using SchemaType = Confluent.SchemaRegistry.SchemaType;
 
 namespace KafkaMagic.Core.Connector
 {

@@ -7,5 +7,11 @@ public  enum OperationStatus
 {
     Success,
     Warning,
-    Failed
+    Failed,
+    OK = Success,
+    Succeeded = Success,
+    Error = Failed,
+    Failure = Failed,
+    FAILED = Failed,
+    IncorrectInput = Warning
 }

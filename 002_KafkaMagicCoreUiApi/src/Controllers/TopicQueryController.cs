@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -330,7 +331,7 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 WorkResultsData results = await _resultStorage.GetWorkResultsAsync(
                     storeId: _storeId,
                     workId: request.WorkId,
-                    startResultsIndex: request.StartIndex);
+                    startIndex: request.StartIndex);
 
                 var response = WorkResultsResponse.FromWorkResultsData(results);
 

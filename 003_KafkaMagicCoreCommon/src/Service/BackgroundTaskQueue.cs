@@ -42,7 +42,7 @@ namespace KafkaMagic.Core.Common.Service
             return _executingWorkItem;
         }
 
-        public async Task<bool> CancelBackgroundWorkItemAsync(string workId)
+        public bool CancelBackgroundWorkItem(string workId)
         {
             try
             {
@@ -63,7 +63,7 @@ namespace KafkaMagic.Core.Common.Service
                 }
 
                 // cancel work which is executing
-                return _executingWorkItem != null && await _executingWorkItem.CancelWorkAsync(workId);
+                return _executingWorkItem != null && _executingWorkItem.CancelWork(workId);
             }
             catch { return false; }
         }

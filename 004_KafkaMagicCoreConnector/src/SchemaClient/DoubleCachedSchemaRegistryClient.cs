@@ -121,6 +121,31 @@ namespace KafkaMagic.Core.Connector.SchemaClient
       return res;
     }
 
+    public IEnumerable<KeyValuePair<string, string>> Config => _internalClient.Config;
+
+    public IAuthenticationHeaderValueProvider AuthHeaderProvider => _internalClient.AuthHeaderProvider;
+
+    public System.Net.IWebProxy Proxy => _internalClient.Proxy;
+
+    public void ClearCaches() => _internalClient.ClearCaches();
+
+    public void ClearLatestCaches() => _internalClient.ClearLatestCaches();
+
+    public async Task<Compatibility> GetCompatibilityAsync(string subject = null)
+      => await _internalClient.GetCompatibilityAsync(subject);
+
+    public async Task<Compatibility> UpdateCompatibilityAsync(Compatibility compatibility, string subject = null)
+      => await _internalClient.UpdateCompatibilityAsync(compatibility, subject);
+
+    public async Task<RegisteredSchema> GetLatestWithMetadataAsync(string subject, IDictionary<string, string> metadata, bool ignoreDeletedSchemas)
+      => await _internalClient.GetLatestWithMetadataAsync(subject, metadata, ignoreDeletedSchemas);
+
+    public async Task<RegisteredSchema> GetRegisteredSchemaAsync(string subject, int version, bool ignoreDeletedSchemas)
+      => await _internalClient.GetRegisteredSchemaAsync(subject, version, ignoreDeletedSchemas);
+
+    public async Task<Schema> GetSchemaBySubjectAndIdAsync(string subject, int id, string format = null)
+      => await _internalClient.GetSchemaBySubjectAndIdAsync(subject, id, format);
+
 
     private class SchemaRegistryClientInstance
     {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using System.ComponentModel.DataAnnotations;
 using KafkaMagic.Core.Types.Interfaces;
 using Microsoft.ClearScript;
 using Newtonsoft.Json;

@@ -13,5 +13,10 @@ public enum SubjectNameStrategyEx
     /// <summary>
     /// None is pinned to 4, so its stored numeric value stays fixed.
     /// </summary>
-    None = 4
+    None = 4,
+    TopicName = Topic,
+    RecordName = Record,
+    TopicRecordName = TopicRecord,
+    Null = None,
+    SchemaId = None
 }

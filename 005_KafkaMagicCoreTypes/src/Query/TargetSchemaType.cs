@@ -8,5 +8,6 @@ public enum TargetSchemaType
     None,
     Context,
     Subject,
-    Id
+    Id,
+    LatestSubject = Subject
 }
