@@ -1,13 +1,19 @@
 // Stand-ins for a Kafka cluster (one broker) and a schema registry, for trying and testing the
 // project here where neither server can be had. Usage: dotnet run --project stubs/KafkaStandIns
 // [brokerPort=9092] [registryPort=8081]; both listen on 127.0.0.1 and keep everything in memory.
-using KafkaStandIns;
+namespace KafkaStandIns;
 
-int brokerPort = args.Length > 0 ? int.Parse(args[0]) : 9092;
-int registryPort = args.Length > 1 ? int.Parse(args[1]) : 8081;
+public static class StandIns
+{
+    public static async Task Main(string[] args)
+    {
+        int brokerPort = args.Length > 0 ? int.Parse(args[0]) : 9092;
+        int registryPort = args.Length > 1 ? int.Parse(args[1]) : 8081;
 
-var broker = new KafkaBroker(brokerPort);
-broker.Start();
-var registry = await SchemaRegistry.StartAsync(registryPort);
-Console.WriteLine($"Kafka broker stand-in on 127.0.0.1:{broker.Port}, schema registry stand-in on {registry.Url}");
-await Task.Delay(Timeout.Infinite);
+        var broker = new KafkaBroker(brokerPort);
+        broker.Start();
+        var registry = await SchemaRegistry.StartAsync(registryPort);
+        Console.WriteLine($"Kafka broker stand-in on {broker.BootstrapServers}, schema registry stand-in on {registry.Url}");
+        await Task.Delay(Timeout.Infinite);
+    }
+}

@@ -1,3 +1,4 @@
+using KafkaStandIns;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -7,32 +8,65 @@ using Xunit;
 namespace KafkaMagic.Tests;
 
 /// <summary>
-/// The program as Program.cs and Startup join it, on a test server; gated controllers are built
-/// from the services it registers.
+/// The program as Program.cs and Startup join it, on a test server, with the Kafka and schema
+/// registry stand-ins started in-process and saved as the cluster "local". Gated controllers are
+/// built from the services the program registers.
 /// </summary>
 public class AppFixture : IDisposable
 {
+    public KafkaBroker Broker { get; } = new();
+    public SchemaRegistry Registry { get; }
     public WebApplicationFactory<Program> Factory { get; }
     public HttpClient Client { get; }
+    public string ClusterId { get; }
 
     public AppFixture()
     {
-        Environment.SetEnvironmentVariable("KMAGIC_CONFIG_STORE_TYPE", "memory");
-        Factory = new WebApplicationFactory<Program>();
+        Broker.Start();
+        Registry = SchemaRegistry.StartAsync().Result;
+        Factory = StartApp(new() { ["CONFIG_STORE_TYPE"] = "memory" });
         Client = Factory.CreateClient();
+        ClusterId = (string)PostAsync("/api/clusterconfig/save", new { Configuration = ClusterConfig("local") }).Result["data"]!["clusterId"]!;
     }
 
-    public async Task<JObject> PostAsync(string route, object body)
+    /// <summary>
+    /// Starts another instance of the program with the given KMAGIC_ settings.
+    /// </summary>
+    public static WebApplicationFactory<Program> StartApp(Dictionary<string, string?> settings)
+    {
+        foreach (var (name, value) in settings) Environment.SetEnvironmentVariable("KMAGIC_" + name, value);
+        var factory = new WebApplicationFactory<Program>();
+        factory.CreateClient();
+        foreach (var name in settings.Keys) Environment.SetEnvironmentVariable("KMAGIC_" + name, null);
+        return factory;
+    }
+
+    public object ClusterConfig(string name, string? registryUrl = null) => new
+    {
+        ClusterName = name,
+        BootstrapServers = Broker.BootstrapServers,
+        SchemaRegistry = new { SchemaRegistryUrl = registryUrl ?? Registry.Url }
+    };
+
+    public Task<JObject> PostAsync(string route, object body) => PostAsync(Client, route, body);
+
+    public static async Task<JObject> PostAsync(HttpClient client, string route, object body)
     {
         var json = Newtonsoft.Json.JsonConvert.SerializeObject(body);
-        var response = await Client.PostAsync(route, new StringContent(json, Encoding.UTF8, "application/json"));
+        var response = await client.PostAsync(route, new StringContent(json, Encoding.UTF8, "application/json"));
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 
     public T Controller<T>() where T : class
         => ActivatorUtilities.CreateInstance<T>(Factory.Services.CreateScope().ServiceProvider);
 
-    public void Dispose() => Factory.Dispose();
+    public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
+
+    public void Dispose()
+    {
+        Factory.Dispose();
+        Registry.StopAsync().Wait();
+    }
 }
 
 [CollectionDefinition("app")]

@@ -65,7 +65,7 @@ public class RelationalDatabaseClusterConfigProvider : IClusterConfigProvider
                     ClusterId = (string)jo["ClusterId"],
                     ClusterName = (string)jo["ClusterName"],
                     BootstrapServers = (string)jo["BootstrapServers"],
-                    SchemaRegistryUrl = (string)jo["SchemaRegistry"]?["SchemaRegistryUrl"]
+                    SchemaRegistryUrl = (string)jo.SelectToken("SchemaRegistry.SchemaRegistryUrl")
                 };
 
                 return configItem;
