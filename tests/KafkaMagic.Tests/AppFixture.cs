@@ -1,5 +1,6 @@
 using KafkaStandIns;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using System.Text;
@@ -57,8 +58,17 @@ public class AppFixture : IDisposable
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 
-    public T Controller<T>() where T : class
-        => ActivatorUtilities.CreateInstance<T>(Factory.Services.CreateScope().ServiceProvider);
+    /// <summary>
+    /// A controller built from the program's services, called behind the licence gate; args
+    /// replace services of their type.
+    /// </summary>
+    public T Controller<T>(params object[] args) where T : class
+        => ActivatorUtilities.CreateInstance<T>(Factory.Services.CreateScope().ServiceProvider, args);
+
+    public static IConfiguration Settings(string name, string value)
+        => new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { [name] = value }).Build();
+
+    public static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 
     public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
 
