@@ -15,7 +15,7 @@ namespace KafkaStandIns;
 
 public class SchemaRegistry
 {
-    private record StoredSchema(int Id, string Text, string Type, JArray References);
+    private record StoredSchema(int Id, string Text, string Type, string Normal, JArray References);
     private record SubjectVersion(int Version, StoredSchema Schema) { public bool Deleted { get; set; } }
 
     private class RegistryException : Exception
@@ -131,7 +131,8 @@ public class SchemaRegistry
         => _schemas.FirstOrDefault(s => s.Id == id) ?? throw new RegistryException(40403, "Schema not found");
 
     /// <summary>
-    /// Parses the body's schema by its type; the normalized text is what sameness is judged by.
+    /// Parses the body's schema by its type; the normalized text (Avro's parsing form, compact
+    /// JSON otherwise) is what sameness is judged by.
     /// </summary>
     private static (string Text, string Type, string Normal, Schema? Avro) Parse(JObject body)
     {
@@ -140,9 +141,10 @@ public class SchemaRegistry
         try
         {
             var normal = JToken.Parse(text).ToString(Formatting.None);
+            var avro = type == "AVRO" ? Schema.Parse(text) : null;
             return type switch
             {
-                "AVRO" => (text, type, normal, Schema.Parse(text)),
+                "AVRO" => (text, type, SchemaNormalization.ToParsingForm(avro), avro),
                 "JSON" => (text, type, normal, null),
                 _ => throw new RegistryException(42201, $"Unsupported schema type {type}")
             };
@@ -153,21 +155,19 @@ public class SchemaRegistry
         }
     }
 
-    private static string Normal(StoredSchema s) => JToken.Parse(s.Text).ToString(Formatting.None);
-
     private int Register(string subject, JObject body)
     {
         var parsed = Parse(body);
         var versions = _subjects.TryGetValue(subject, out var v) ? v : _subjects[subject] = new();
-        var same = versions.FirstOrDefault(x => !x.Deleted && x.Schema.Type == parsed.Type && Normal(x.Schema) == parsed.Normal);
+        var same = versions.FirstOrDefault(x => !x.Deleted && x.Schema.Type == parsed.Type && x.Schema.Normal == parsed.Normal);
         if (same != null) return same.Schema.Id;
         if (!Compatible(subject, parsed.Type, parsed.Avro))
             throw new RegistryException(409, "Schema being registered is incompatible with an earlier schema for subject \"" + subject + "\"");
 
-        var stored = _schemas.FirstOrDefault(s => s.Type == parsed.Type && Normal(s) == parsed.Normal);
+        var stored = _schemas.FirstOrDefault(s => s.Type == parsed.Type && s.Normal == parsed.Normal);
         if (stored == null)
         {
-            stored = new StoredSchema(_schemas.Count + 1, parsed.Text, parsed.Type, body["references"] as JArray ?? new JArray());
+            stored = new StoredSchema(_schemas.Count + 1, parsed.Text, parsed.Type, parsed.Normal, body["references"] as JArray ?? new JArray());
             _schemas.Add(stored);
         }
         versions.Add(new SubjectVersion(versions.Count == 0 ? 1 : versions.Max(x => x.Version) + 1, stored));
@@ -177,7 +177,7 @@ public class SchemaRegistry
     private JObject Lookup(string subject, JObject body)
     {
         var parsed = Parse(body);
-        var found = Live(subject).FirstOrDefault(x => x.Schema.Type == parsed.Type && Normal(x.Schema) == parsed.Normal);
+        var found = Live(subject).FirstOrDefault(x => x.Schema.Type == parsed.Type && x.Schema.Normal == parsed.Normal);
         return VersionJson(subject, found ?? throw new RegistryException(40403, "Schema not found"));
     }
 

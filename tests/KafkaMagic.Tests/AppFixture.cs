@@ -70,6 +70,31 @@ public class AppFixture : IDisposable
 
     public static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 
+    public async Task CreateTopicAsync(string topic, int partitions = 1)
+    {
+        var created = await Controller<KafkaMagic.Core.UiApi.Controllers.ClusterManagementController>().CreateTopic(new() { ClusterId = ClusterId, Topic = topic, NumPartitions = partitions, ReplicationFactor = 1 });
+        Assert.True(created.Data, string.Join(", ", created.Errors ?? new()));
+    }
+
+    /// <summary>
+    /// Starts a topic query over HTTP and waits for it to complete; returns its last results page.
+    /// </summary>
+    public async Task<JObject> QueryAsync(object request)
+    {
+        var started = await PostAsync("/api/topic/querystart", request);
+        var workId = (string?)started["data"]?["workId"] ?? throw new InvalidOperationException(started.ToString());
+        for (int i = 0; i < 300; i++)
+        {
+            var results = await PostAsync("/api/topic/queryresults", new { WorkId = workId });
+            if ((bool)results["data"]!["workCompleted"]!) return (JObject)results["data"]!;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException(workId);
+    }
+
+    public async Task<List<JToken>> ReadTopicAsync(string topic, bool useSchema = false)
+        => (await QueryAsync(new { ClusterId, Topic = topic, MaxResults = 1000, UseSchema = useSchema }))["results"]!.ToList();
+
     public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
 
     public void Dispose()
