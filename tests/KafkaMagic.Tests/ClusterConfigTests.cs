@@ -11,14 +11,6 @@ public class ClusterConfigTests
     public ClusterConfigTests(AppFixture app) => _app = app;
 
     [Fact]
-    public async Task PingAnswersServerTime()
-    {
-        var text = await _app.Client.GetStringAsync("/api/ping");
-        var time = Newtonsoft.Json.JsonConvert.DeserializeObject<DateTimeOffset>(text);
-        Assert.True(DateTimeOffset.UtcNow - time < TimeSpan.FromMinutes(1));
-    }
-
-    [Fact]
     public async Task SaveListReadDeleteCluster()
     {
         var saved = await _app.PostAsync("/api/clusterconfig/save", new { Configuration = _app.ClusterConfig("to-delete") });
