@@ -68,17 +68,22 @@ public class PublishTests
         var subject = AppFixture.NewName("point-");
         await RegisterAsync(subject, AvroSchema, "Avro");
         var jsonId = await RegisterAsync(AppFixture.NewName("json-"), JsonSchema, "Json");
+        await RegisterAsync("Point", AvroSchema, "Avro");
+        await RegisterAsync(topic + "-Point", AvroSchema, "Avro");
 
         // by the topic's subject through the Avro serializer, by subject and by id with no strategy
         Assert.True((await Publish(new() { Topic = topic, UseSchema = "Topic", Data = "{\"x\":1,\"label\":\"a\"}" })).Data);
         Assert.True((await Publish(new() { Topic = topic, UseSchema = "SchemaSubject", SchemaSubject = subject, SubjectNameStrategy = 4, Data = "{\"x\":2,\"label\":\"b\"}" })).Data);
         Assert.True((await Publish(new() { Topic = topic, UseSchema = "SchemaId", SchemaId = avroId, SubjectNameStrategy = 4, Data = "{\"x\":3,\"label\":\"c\"}" })).Data);
         Assert.True((await Publish(new() { Topic = topic, UseSchema = "SchemaId", SchemaId = jsonId, SubjectNameStrategy = 4, Data = "{\"x\":4}" })).Data);
+        // the record-name strategies look the schema up under "Point" and "<topic>-Point"
+        Assert.True((await Publish(new() { Topic = topic, UseSchema = "SchemaId", SchemaId = avroId, SubjectNameStrategy = 1, Data = "{\"x\":5,\"label\":\"d\"}" })).Data);
+        Assert.True((await Publish(new() { Topic = topic, UseSchema = "SchemaId", SchemaId = avroId, SubjectNameStrategy = 2, Data = "{\"x\":6,\"label\":\"e\"}" })).Data);
 
         var read = await _app.ReadTopicAsync(topic, useSchema: true);
-        Assert.Equal(new[] { "{\"x\":1,\"label\":\"a\"}", "{\"x\":2,\"label\":\"b\"}", "{\"x\":3,\"label\":\"c\"}", "{\"x\":4}" },
+        Assert.Equal(new[] { "{\"x\":1,\"label\":\"a\"}", "{\"x\":2,\"label\":\"b\"}", "{\"x\":3,\"label\":\"c\"}", "{\"x\":4}", "{\"x\":5,\"label\":\"d\"}", "{\"x\":6,\"label\":\"e\"}" },
             read.Select(m => Message(m).ToString(Newtonsoft.Json.Formatting.None)));
-        Assert.Equal(new[] { "Avro", "Avro", "Avro", "Json" }, read.Select(m => (string)m["SchemaType"]!));
+        Assert.Equal(new[] { "Avro", "Avro", "Avro", "Json", "Avro", "Avro" }, read.Select(m => (string)m["SchemaType"]!));
     }
 
     [Fact]

@@ -57,6 +57,8 @@ public class QueryTests
         Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, Numbers(all).OrderBy(n => n));
         Assert.Equal(OperationStatus.Success, (OperationStatus)(int)all["status"]!);
         Assert.Equal(6, all["progressPointers"]!.Sum(p => (long)p["found"]!));
+        var page = await _app.PostAsync("/api/topic/queryresults", new { WorkId = (string)all["workId"]!, StartIndex = 4 });
+        Assert.Equal(2, page["data"]!["results"]!.Count());
 
         var filtered = await _app.QueryAsync(new { ClusterId = _app.ClusterId, Topic = topic, MaxResults = 100, FilterScript = "return Context.Message.n % 2 == 0;" });
         Assert.Equal(new[] { 2, 4, 6 }, Numbers(filtered).OrderBy(n => n));
@@ -64,6 +66,9 @@ public class QueryTests
         var reshaped = await _app.QueryAsync(new { ClusterId = _app.ClusterId, Topic = topic, MaxResults = 1, Partitions = new[] { new { PartitionId = 1 } },
             FilterScript = "Context.Message = { n: Context.Message.n * 10 }; return Context;" });
         Assert.Equal(new[] { 10 }, Numbers(reshaped));
+
+        var offsets = await _app.QueryAsync(new { ClusterId = _app.ClusterId, Topic = topic, MaxResults = 100, Partitions = new[] { new { PartitionId = 0, OffsetLow = 1, OffsetHighExcl = 2 } } });
+        Assert.Equal(new[] { 4 }, Numbers(offsets));
 
         var descending = await _app.QueryAsync(new { ClusterId = _app.ClusterId, Topic = topic, MaxResults = 2, Descending = true, Partitions = new[] { new { PartitionId = 0 } } });
         Assert.Equal(new[] { 6, 4 }, Numbers(descending));
@@ -73,8 +78,6 @@ public class QueryTests
         var before = await _app.QueryAsync(new { ClusterId = _app.ClusterId, Topic = topic, MaxResults = 100, StopTimestamp = between });
         Assert.Equal(new[] { 1, 2, 3, 4 }, Numbers(before).OrderBy(n => n));
 
-        var page = await _app.PostAsync("/api/topic/queryresults", new { WorkId = (string)all["workId"]!, StartIndex = 4 });
-        Assert.Equal(2, page["data"]!["results"]!.Count());
     }
 
     [Fact]
@@ -184,8 +187,11 @@ public class QueryTests
         await RunMoveAsync(new MovingRequest { ClusterId = _app.ClusterId, Topic = topic, MaxResults = 100, TargetClusterId = _app.ClusterId, TargetTopic = target,
             UseTargetSchema = TargetSchemaType.Id, TargetId = id, SubjectNameStrategy = 4 });
 
+        await RunMoveAsync(new MovingRequest { ClusterId = _app.ClusterId, Topic = topic, MaxResults = 100, TargetClusterId = _app.ClusterId, TargetTopic = target,
+            UseTargetSchema = TargetSchemaType.Subject, TargetSubject = target + "-value", CopyExactBytes = true });
+
         var read = await _app.ReadTopicAsync(target, useSchema: true);
-        Assert.Equal(6, read.Count);
+        Assert.Equal(12, read.Count);
         Assert.All(read, m => Assert.Equal(id, (int)m["SchemaId"]!));
     }
 

@@ -45,6 +45,7 @@ public class ScriptTests
             var topic = createTopic('local', '{{topic}}', 2, 1);
             publishMessages('local', '{{topic}}', [{ Message: { n: 1 } }, { Message: { n: 2 }, Key: 'k' }, { Message: { n: 3 }, Partition: 1 }]);
             reportProgress({ step: 'published' });
+            reportProgress('plain text');
             var found = topic.search(function (c) { return c.Message.n >= 2; }, { MaxResults: 10 });
             var stats = topic.getStats();
             var id = registerSchema('local', '{{topic}}-value', { type: 'record', name: 'R', fields: [{ name: 'n', type: 'int' }] }, 'Avro', 'BACKWARD');
@@ -55,7 +56,8 @@ public class ScriptTests
         Assert.True(result.Status == OperationStatus.Success, result.ExceptionMessage);
         var results = JArray.Parse(result.Results);
         Assert.Equal("published", (string)results[0]["step"]!);
-        var value = results[1];
+        Assert.Equal("plain text", (string)results[1]!);
+        var value = results[2];
         Assert.Equal(new[] { 2, 3 }, value["found"]!.Select(n => (int)n));
         Assert.Equal(2, (int)value["partitions"]!);
         Assert.Equal(2, (int)value["metadata"]!);
