@@ -83,6 +83,14 @@ public class AppFixture : IDisposable
     {
         var started = await PostAsync("/api/topic/querystart", request);
         var workId = (string?)started["data"]?["workId"] ?? throw new InvalidOperationException(started.ToString());
+        return await WaitForResultsAsync(workId);
+    }
+
+    /// <summary>
+    /// Polls a query or moving work item until it completes; returns its last results page.
+    /// </summary>
+    public async Task<JObject> WaitForResultsAsync(string workId)
+    {
         for (int i = 0; i < 300; i++)
         {
             var results = await PostAsync("/api/topic/queryresults", new { WorkId = workId });

@@ -199,12 +199,6 @@ public class QueryTests
     {
         var started = await _app.Controller<TopicQueryController>().StartMoving(request, default);
         Assert.True(started.Status == OperationStatus.Success, started.Message);
-        for (int i = 0; i < 300; i++)
-        {
-            var results = await _app.PostAsync("/api/topic/queryresults", new { started.Data.WorkId });
-            if ((bool)results["data"]!["workCompleted"]!) return (JObject)results["data"]!;
-            await Task.Delay(100);
-        }
-        throw new TimeoutException(started.Data.WorkId);
+        return await _app.WaitForResultsAsync(started.Data.WorkId);
     }
 }
