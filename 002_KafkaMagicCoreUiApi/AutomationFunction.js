@@ -1,9 +1,10 @@
-// Automation script wrapper. The user's script is placed at the marker inside
-// _automationScriptWrapper_BB0D322BD8EB403D and runs with the script API defined here; every call
-// goes to the connector host object, in dry-run mode when validateOnly is set. A cluster argument
-// is a saved cluster's name or a cluster configuration object. The script's return value comes
-// back as JSON.
-function _automationScriptExecute_BB0D322BD8EB403D(connector, validateOnly, cancellationToken) {
+function _automationScriptExecute_BB0D322BD8EB403D(connector, validateOnly, cancellationToken) { function _automationScriptWrapper_BB0D322BD8EB403D() {/*AutomationScriptText*/
+    }
+    // Automation script wrapper. The user's script is placed at the marker on the first line, so
+    // that the line numbers in its error messages are the script's own, and runs with the script
+    // API defined below (function declarations are hoisted); every call goes to the connector host
+    // object, in dry-run mode when validateOnly is set. A cluster argument is a saved cluster's
+    // name or a cluster configuration object. The script's return value comes back as JSON.
 
     function checkCancelled() {
         if (cancellationToken.IsCancellationRequested)
@@ -243,10 +244,6 @@ function _automationScriptExecute_BB0D322BD8EB403D(connector, validateOnly, canc
             connector.Delay(Math.min(left, 100));
         }
         checkCancelled();
-    }
-
-    function _automationScriptWrapper_BB0D322BD8EB403D() {
-/*AutomationScriptText*/
     }
 
     var result = _automationScriptWrapper_BB0D322BD8EB403D();

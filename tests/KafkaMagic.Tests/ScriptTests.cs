@@ -87,9 +87,10 @@ public class ScriptTests
     [Fact]
     public async Task FailuresAndBadRequestsAreReported()
     {
-        var thrown = await RunAsync("var a = 1;\nthrow new Error('boom');");
+        var thrown = await RunAsync("var a = 1;\nvar b = null;\nreturn b.x;");
         Assert.Equal(OperationStatus.Failed, thrown.Status);
-        Assert.Matches(@"boom.*\(Script.*:\d+:\d+\)", thrown.ExceptionMessage);
+        // The position is the script's own line.
+        Assert.Matches(@"TypeError.* \(Script:3:\d+\)$", thrown.ExceptionMessage);
 
         var unknown = await RunAsync("getMetadata('no-such-cluster');");
         Assert.Contains("getMetadata: Can't find configuration record for cluster name 'no-such-cluster'", unknown.ExceptionMessage);
@@ -115,7 +116,7 @@ public class ScriptTests
 
         var cancelled = await WaitAsync(running);
         Assert.Equal(OperationStatus.Failed, cancelled.Status);
-        Assert.Contains("Script cancelled.", cancelled.ExceptionMessage);
+        Assert.Matches(@"Script cancelled\. .*\(Script:1:\d+\)$", cancelled.ExceptionMessage);
         await Task.Delay(300);
         // A cancelled queued item loses its WorkId and never runs.
         Assert.Null(Scripts().GetAutomationScriptResults(new AutomationScriptRequest { WorkId = queued }).Data);
