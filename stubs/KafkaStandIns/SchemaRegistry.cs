@@ -48,6 +48,9 @@ public class SchemaRegistry
 
     public Task StopAsync() => _app.StopAsync();
 
+    /// <summary>Ends when the host shuts down, on Ctrl+C or SIGTERM.</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     private void Map(WebApplication app)
     {
         Route(app, "GET", "/subjects", c => _subjects.Where(s => s.Value.Any(v => !v.Deleted)).Select(s => s.Key).OrderBy(s => s).ToList());
@@ -131,8 +134,9 @@ public class SchemaRegistry
         => _schemas.FirstOrDefault(s => s.Id == id) ?? throw new RegistryException(40403, "Schema not found");
 
     /// <summary>
-    /// Parses the body's schema by its type; the normalized text (Avro's parsing form, compact
-    /// JSON otherwise) is what sameness is judged by.
+    /// Parses the body's schema by its type; the normalized text (the parsed Avro schema's full JSON
+    /// form, compact JSON otherwise) is what sameness is judged by. Apache.Avro's JSON form leaves
+    /// out a field's sort order, so the orders other than ascending are added to it.
     /// </summary>
     private static (string Text, string Type, string Normal, Schema? Avro) Parse(JObject body)
     {
@@ -140,11 +144,13 @@ public class SchemaRegistry
         var type = ((string?)body["schemaType"] ?? "AVRO").ToUpperInvariant();
         try
         {
-            var normal = JToken.Parse(text).ToString(Formatting.None);
+            var json = JToken.Parse(text);
+            var normal = json.ToString(Formatting.None);
             var avro = type == "AVRO" ? Schema.Parse(text) : null;
+            var orders = json.SelectTokens("$..order").Where(o => o.ToString() != "ascending").Select(o => $" {o.Parent!.Parent!["name"]}:{o}");
             return type switch
             {
-                "AVRO" => (text, type, SchemaNormalization.ToParsingForm(avro), avro),
+                "AVRO" => (text, type, avro + string.Concat(orders), avro),
                 "JSON" => (text, type, normal, null),
                 _ => throw new RegistryException(42201, $"Unsupported schema type {type}")
             };

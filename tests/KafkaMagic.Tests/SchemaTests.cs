@@ -26,6 +26,9 @@ public class SchemaTests
         var id1 = (await Register(subject, V1)).Data;
         var id2 = (await Register(subject, V2WithDefault, compatibility: "FULL")).Data;
         Assert.NotEqual(id1, id2);
+        // Spacing does not make a new version; a changed default does.
+        Assert.Equal(id2, (await Register(subject, V2WithDefault.Replace(",", ", "), compatibility: "FULL")).Data);
+        Assert.NotEqual(id2, (await Register(subject, V2WithDefault.Replace("\"default\":0", "\"default\":1"), compatibility: "FULL")).Data);
 
         var subjects = await _app.PostAsync("/api/cluster/schemas", new { ClusterId = _app.ClusterId });
         var names = subjects["data"]!.Select(s => (string)s["subject"]!).ToList();
@@ -33,7 +36,7 @@ public class SchemaTests
         Assert.Equal(names.OrderBy(n => n, StringComparer.Ordinal), names);
 
         var versions = await _app.PostAsync("/api/cluster/schema/versions", new { ClusterId = _app.ClusterId, Subject = subject });
-        Assert.Equal(new[] { 2, 1 }, versions["data"]!.Select(v => (int)v["version"]!));
+        Assert.Equal(new[] { 3, 2, 1 }, versions["data"]!.Select(v => (int)v["version"]!));
 
         var data = await _app.PostAsync("/api/cluster/schema/data", new { ClusterId = _app.ClusterId, Subject = subject, Version = 1 });
         Assert.Equal(id1, (int)data["data"]!["id"]!);
