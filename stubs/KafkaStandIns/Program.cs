@@ -14,6 +14,7 @@ public static class StandIns
         broker.Start();
         var registry = await SchemaRegistry.StartAsync(registryPort);
         Console.WriteLine($"Kafka broker stand-in on {broker.BootstrapServers}, schema registry stand-in on {registry.Url}");
-        await Task.Delay(Timeout.Infinite);
+        // The registry's host ends on Ctrl+C or SIGTERM; the broker's listener ends with the process.
+        await registry.WaitForShutdownAsync();
     }
 }
