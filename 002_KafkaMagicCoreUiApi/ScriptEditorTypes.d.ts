@@ -1,6 +1,8 @@
 // Typings for the automation script editor: the script API of AutomationFunction.js. A cluster is a
 // saved cluster's name or a cluster configuration object. In a validate-only run nothing changes on
-// the cluster, and later calls see the effects of earlier ones.
+// the cluster: topic creates, clones and deletes and schema registrations are checked against a copy
+// kept for the run, so later ones of these see earlier ones, but getMetadata and Topic.getMetadata
+// read the cluster as it is, so asking for the metadata of a topic created in the run throws.
 
 type Cluster = string | ClusterConfiguration;
 
@@ -106,8 +108,10 @@ declare function getSchema(cluster: Cluster | SchemaRegistryConfiguration, subje
 declare function getSchemaById(cluster: Cluster | SchemaRegistryConfiguration, schemaId: number): string | null;
 /** The schema of the topic's "<topic>-value" subject. */
 declare function getAvroSchema(cluster: Cluster | SchemaRegistryConfiguration, topicName: string, version?: number): string | null;
-/** schemaType "Avro" (default) or "Json"; returns the schema id. */
-declare function registerSchema(cluster: Cluster | SchemaRegistryConfiguration, subject: string, schema: string | object, schemaType?: string, compatibility?: string): number;
+/** schemaType "Avro" (default) or "Json"; by a saved cluster's name returns the schema id (0 in a validate-only run). */
+declare function registerSchema(cluster: string, subject: string, schema: string | object, schemaType?: string, compatibility?: string): number;
+/** With a configuration object nothing is returned. */
+declare function registerSchema(cluster: ClusterConfiguration | SchemaRegistryConfiguration, subject: string, schema: string | object, schemaType?: string, compatibility?: string): void;
 declare function registerAvroSchema(cluster: Cluster | SchemaRegistryConfiguration, topicName: string, schema: string | object): void;
 /** Deletes the subject permanently; returns the deleted versions. */
 declare function deleteSchema(cluster: Cluster | SchemaRegistryConfiguration, subject: string): number[] | null;
