@@ -1,8 +1,11 @@
 using KafkaStandIns;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using System.Security.Claims;
 using System.Text;
 using Xunit;
 
@@ -64,6 +67,16 @@ public class AppFixture : IDisposable
     /// </summary>
     public T Controller<T>(params object[] args) where T : class
         => ActivatorUtilities.CreateInstance<T>(Factory.Services.CreateScope().ServiceProvider, args);
+
+    /// <summary>
+    /// Attaches a signed-in user to a controller, as MVC does after constructing it.
+    /// </summary>
+    public static T AsUser<T>(T controller, string name) where T : ControllerBase
+    {
+        var user = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, name) }, "Bearer"));
+        controller.ControllerContext = new ControllerContext { HttpContext = new DefaultHttpContext { User = user } };
+        return controller;
+    }
 
     public static IConfiguration Settings(string name, string value)
         => new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { [name] = value }).Build();

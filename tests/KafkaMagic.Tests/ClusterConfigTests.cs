@@ -55,7 +55,7 @@ public class ClusterConfigTests
         Assert.Contains("BootstrapServers", (string)noServers["message"]!);
 
         var verify = await _app.PostAsync("/api/clusterconfig/verify", new { Configuration = new { ClusterName = "" } });
-        Assert.Equal("Cluster Name is required.\\nBootstrapServers parameter is required.", (string)verify["data"]!["message"]!);
+        Assert.Equal("Cluster Name is required.\nBootstrapServers parameter is required.", (string)verify["data"]!["message"]!);
     }
 
     [Fact]

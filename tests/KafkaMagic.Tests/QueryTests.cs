@@ -138,6 +138,28 @@ public class QueryTests
     }
 
     [Fact]
+    public async Task ClustersAndResultsAreKeptPerUser()
+    {
+        var topic = AppFixture.NewName("mine");
+        await _app.CreateTopicAsync(topic);
+        var saved = await AppFixture.AsUser(_app.Controller<ClusterConfigurationController>(), "alice").SaveClusterConfiguration(new() { Configuration = new() { ClusterName = "alice's", BootstrapServers = _app.Broker.BootstrapServers } });
+        var clusterId = saved.Data.ClusterId;
+        var published = await AppFixture.AsUser(_app.Controller<TopicPublishController>(), "alice").PublishToTopic(new() { ClusterId = clusterId, Topic = topic, Data = "{\"n\":1}" });
+        Assert.True(published.Data, published.Message);
+        var notHers = await _app.Controller<TopicPublishController>().PublishToTopic(new() { ClusterId = clusterId, Topic = topic, Data = "1" });
+        Assert.Equal("Cluster configuration was not found.", notHers.Message);
+
+        var started = await AppFixture.AsUser(_app.Controller<TopicQueryController>(), "alice").StartTopicQuery(new() { ClusterId = clusterId, Topic = topic, MaxResults = 10 }, default);
+        Assert.True(started.Status == OperationStatus.Success, started.Message);
+        var request = new TopicQueryResultsRequest { WorkId = started.Data.WorkId };
+        WorkResultsResponse results;
+        do { await Task.Delay(100); results = (await AppFixture.AsUser(_app.Controller<TopicQueryController>(), "alice").GetTopicQueryResults(request)).Data; }
+        while (!results.WorkCompleted);
+        Assert.Single(results.Results);
+        Assert.Null((await _app.Controller<TopicQueryController>().GetTopicQueryInfo(request)).Data);
+    }
+
+    [Fact]
     public async Task ResultsStoreKeepsOnlyTheNewestWorkItems()
     {
         var (topic, _) = await SeedAsync();

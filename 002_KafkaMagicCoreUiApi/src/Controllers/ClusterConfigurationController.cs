@@ -190,7 +190,7 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 result = new VerificationResult()
                 { 
                     Result= OperationStatus.Error, 
-                    Message = validations.Aggregate((r,n) => string.Format("{0}\\n{1}", r , n))
+                    Message = validations.Aggregate((r,n) => string.Format("{0}\n{1}", r , n))
                 };
             else
             { 

@@ -189,11 +189,11 @@ namespace KafkaMagic.Core.UiApi.Controllers
 
         /// <summary>
         /// Must be called only after the tasks have completed, otherwise Result would block.
-        /// Faulted, null, empty and whitespace results all map to null.
+        /// Faulted, cancelled, null, empty and whitespace results all map to null.
         /// </summary>
         private static string GetTaskResult(Task<string> task)
         {
-            if (task != null && !task.IsFaulted)
+            if (task != null && task.IsCompletedSuccessfully)
             {
                 if (!string.IsNullOrWhiteSpace(task.Result))
                     return task.Result;

@@ -25,7 +25,7 @@ namespace KafkaMagic.Core.UiApi.Controllers
         private readonly IClusterConfigProvider _configProvider;
         private readonly ITopicManagementClient _publisher;
         private readonly JsonMessageConverter _jMsgConverter;
-        private readonly string _storeId;
+        private string _storeId => User?.Identities?.FirstOrDefault()?.Name ?? "";
 
         public TopicPublishController(
             IClusterConfigProvider configProvider,
@@ -35,9 +35,6 @@ namespace KafkaMagic.Core.UiApi.Controllers
             _configProvider = configProvider;
             _publisher = publisher;
             _jMsgConverter = jMsgConverter;
-            // Read in the constructor, so it reflects the user only if User is already populated
-            // then; an empty string is used when no identity name exists.
-            _storeId = User?.Identities?.FirstOrDefault()?.Name ?? "";
         }
 
         /// <summary>

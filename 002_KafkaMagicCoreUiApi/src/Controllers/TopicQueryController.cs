@@ -27,7 +27,12 @@ namespace KafkaMagic.Core.UiApi.Controllers
         private readonly ResultsStorageConfiguration _storageConfig;
         private readonly ILogger _logger;
 
-        private readonly string _storeId;
+        private string _storeIdValue;
+        // Every config lookup and results-storage call is keyed by this store id, so only callers
+        // resolving to the same identity name share results. It falls back to an empty string
+        // when there is no identity or name. It is read first while the request runs, so the
+        // background work keeps the requesting user's store.
+        private string _storeId => _storeIdValue ??= User?.Identities?.FirstOrDefault()?.Name ?? "";
 
         public TopicQueryController(
             IBackgroundTaskQueue<QueryWorkDescriptor> taskQueue,
@@ -41,10 +46,6 @@ namespace KafkaMagic.Core.UiApi.Controllers
             _configProvider = configProvider;
             _topicMgr = topicMgr;
             _resultStorage = resultStorage;
-            // Every config lookup and results-storage call is keyed by this store id, so only
-            // callers resolving to the same identity name share results. It falls back to an empty
-            // string when there is no identity or name.
-            _storeId = this.User?.Identities?.FirstOrDefault()?.Name ?? "";
             _storageConfig = storageConfig;
             _logger = loggerFactory.CreateLogger<TopicQueryController>();
         }

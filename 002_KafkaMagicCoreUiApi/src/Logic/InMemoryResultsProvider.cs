@@ -113,7 +113,7 @@ namespace KafkaMagic.Core.UiApi.Logic
                     // Only the completion fields are copied onto the stored descriptor; an unknown
                     // work id is ignored without error.
                     item.Work.WorkCompleted = work.WorkCompleted;
-                    item.Work.CompletedTime = work.CompletedTime;
+                    item.Work.CompletedTime = work.CompletedTime ?? completedTime;
                 }
 
                 return Task.CompletedTask;

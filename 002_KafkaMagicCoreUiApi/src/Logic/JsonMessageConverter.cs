@@ -61,7 +61,7 @@ namespace KafkaMagic.Core.UiApi.Logic
 
         private int? ParsePartition(JToken jPtn)
         {
-            if (jPtn == null) return null;
+            if (jPtn == null || jPtn.Type == JTokenType.Null) return null;
 
             // A partition may be given as a numeric string, e.g. "3", as well as a JSON integer;
             // anything else is rejected.
@@ -91,9 +91,8 @@ namespace KafkaMagic.Core.UiApi.Logic
 
         private static byte[] ConvertHeaderValue(JProperty p)
         {
-            // An explicit JSON null is a JToken of type Null, not a C# null, and so reaches the
-            // checks below.
-            if (p?.Value == null)
+            // An explicit JSON null is a JToken of type Null, not a C# null; both give a null value.
+            if (p?.Value == null || p.Value.Type == JTokenType.Null)
                 return null;
 
             // Header values and keys accept a string, sent as its UTF-8 bytes, or an array of byte

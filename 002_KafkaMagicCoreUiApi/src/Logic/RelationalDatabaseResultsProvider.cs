@@ -124,7 +124,7 @@ namespace KafkaMagic.Core.UiApi.Logic
                 }
 
                 dbWorkItem.WorkCompleted = work.WorkCompleted;
-                dbWorkItem.CompletedTime = work.CompletedTime?.DateTime;
+                dbWorkItem.CompletedTime = (work.CompletedTime ?? completedTime).DateTime;
                 // The stored descriptor is rewritten so later reads see the completed state, not
                 // the one saved when the job was added.
                 dbWorkItem.WorkDescriptorJson = work.Serialize(this._config.ResultsEncryptionKey!);

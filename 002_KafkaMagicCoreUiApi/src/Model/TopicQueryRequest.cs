@@ -106,10 +106,9 @@ namespace KafkaMagic.Core.UiApi.Model
         [JsonConverter(typeof(StringEnumConverter))]
         public CompressionType CompressionType { get; set; }
         /// <summary>
-        /// Producer compression level. The setter is internal, so code outside this assembly can
-        /// read it but cannot set it.
+        /// Producer compression level
         /// </summary>
-        public int? CompressionLevel { get; internal set; }
+        public int? CompressionLevel { get; set; }
 
     }
 
