@@ -20,15 +20,18 @@ namespace KafkaMagic.Core.JintQueryEngine
                                                       {
                                                           // AutoReset false makes the timer fire once; delay
                                                           // is read as milliseconds, e.g. 500 calls fn about
-                                                          // half a second later.
-                                                          var timer = new Timer(delay.AsNumber()) { AutoReset = false };
+                                                          // half a second later. A missing, zero or negative
+                                                          // delay fires after the shortest interval, 1 ms.
+                                                          var timer = new Timer(delay.IsNumber() && delay.AsNumber() > 1 ? delay.AsNumber() : 1) { AutoReset = false };
                                                           timer.Elapsed += (_, args) =>
                                                                            {
                                                                                // Runs on a thread-pool thread when the timer
-                                                                               // elapses, calls fn with no arguments and undefined
-                                                                               // as this, and is not joined with the script that
-                                                                               // scheduled it.
-                                                                               fn.As<FunctionInstance>().Call(JsValue.Undefined, new JsValue[0]);
+                                                                               // elapses and calls fn with no arguments and undefined
+                                                                               // as this. The engine is not thread-safe, so the call
+                                                                               // holds the engine's lock, which code running scripts
+                                                                               // on this engine takes too.
+                                                                               lock (jintEngine)
+                                                                                   fn.As<FunctionInstance>().Call(JsValue.Undefined, new JsValue[0]);
                                                                            };
                                                           timer.Enabled = true;
 
