@@ -340,9 +340,9 @@ namespace KafkaMagic.Core.Connector
 
                 if (schemaRegistry != null)
                 {
-                    // Dictionary.Add throws ArgumentException if the registry cache already holds
-                    // this key. The key is the topic name, not a derived subject.
-                    schemaRegistry.Schemas.Add(topicName, avroSchema ?? null);
+                    // Kept under the subject derived from the topic, as a live create registers it
+                    // and as lookups by topic find it; a new version replaces a cached one.
+                    schemaRegistry.Schemas[_mgmtClient.SchemaSubjectFromTopic(topicName)] = avroSchema;
                 }
             }
             else

@@ -40,7 +40,8 @@ namespace KafkaMagic.Core.Connector
                         // [1,2,255]; a base64 string fails the JArray cast.
                         return MakeBytesArray((JToken)JsonConvert.DeserializeObject(dataJson));
                     case Schema.Type.String:
-                        return (string)JsonConvert.DeserializeObject(dataJson);
+                        // Date parsing is off, so a date-like string stays the string it was.
+                        return (string)JsonConvert.DeserializeObject(dataJson, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
                     default:
                         return null;
                 }
@@ -133,8 +134,8 @@ namespace KafkaMagic.Core.Connector
                 case Schema.Type.Float: return val?.Value<float>();
                 case Schema.Type.Double: return val?.Value<double>();
                 case Schema.Type.String: return val?.Value<string>();
-                case Schema.Type.Bytes:
-                case Schema.Type.Fixed: return MakeBytesArray(val);
+                case Schema.Type.Bytes: return MakeBytesArray(val);
+                case Schema.Type.Fixed: return new GenericFixed((FixedSchema)((fldSchema as LogicalSchema)?.BaseSchema ?? fldSchema), MakeBytesArray(val));
                 case Schema.Type.Record: return MakeGenericRecord((JObject)val, fldSchema);
                 case Schema.Type.Union: return FromUnionSchema(val, fldName, (UnionSchema)fldSchema);
                 case Schema.Type.Enumeration: return new GenericEnum((EnumSchema)fldSchema, val?.Value<string>());
@@ -149,35 +150,41 @@ namespace KafkaMagic.Core.Connector
         /// <summary>
         /// Tries each non-null branch in schema order and returns the first that converts without
         /// throwing, so branch order decides the result. For example, in ["null","int","string"]
-        /// the value 5 becomes an int.
+        /// the value 5 becomes an int. A branch that would change the value, int or long for a
+        /// fraction and boolean for a number, is tried last: ["long","double"] keeps 1.5.
         /// </summary>
         private static object FromUnionSchema(JToken val, string fldName, UnionSchema unionSchema)
         {
             // explicitly check if we can handle any of the non-null schemas.
-            var schemas = unionSchema.Schemas.Where(s => s.Tag != Schema.Type.Null);
+            var schemas = unionSchema.Schemas.Where(s => s.Tag != Schema.Type.Null)
+                .OrderBy(s => val?.Type == JTokenType.Float && val.Value<double>() % 1 != 0 && (s.Tag == Schema.Type.Int || s.Tag == Schema.Type.Long)
+                    || s.Tag == Schema.Type.Boolean && (val?.Type == JTokenType.Integer || val?.Type == JTokenType.Float));
+            Exception lastError = null;
             foreach (var subSchema in schemas) 
             {
                 try
                 {
                     return ConvertToValue(val, fldName, subSchema);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     // failed, go on to the next option.
+                    lastError = ex;
                 }
             }
 
-            // did not succeed with any of the provided schemes, provide null or PANIC!
-            if (unionSchema.Schemas.Any(s => s.Tag == Schema.Type.Null))
+            // did not succeed with any of the provided schemes: a null value is written as null
+            // where the union allows it; any other value is an error, not dropped.
+            bool isNull = val == null || val.Type == JTokenType.Null;
+            if (isNull && unionSchema.Schemas.Any(s => s.Tag == Schema.Type.Null))
             {
                 return null;
             }
-            throw new ApplicationException($"Field '{fldName}' can't be null.");
+            throw new ApplicationException(isNull ? $"Field '{fldName}' can't be null." : $"Field '{fldName}' doesn't match its union schema. {lastError?.Message}", lastError);
         }
 
         /// <summary>
-        /// Map values are converted from the JSON token type, not from the map's value schema.
-        /// Integers are read as int, so values outside the int range throw.
+        /// Map values are converted by the map's value schema, as array items are by theirs.
         /// </summary>
         private static IDictionary<string, object> MakeGenericMap(JToken val, Schema schema)
         {
@@ -189,23 +196,7 @@ namespace KafkaMagic.Core.Connector
 
             return jObj.Properties().ToDictionary(
                     p => p?.Name,
-                    p => ConvertMapValue(p.Value));
-        }
-
-        private static object ConvertMapValue(JToken jVal)
-        {
-            switch (jVal.Type)
-            {
-                case JTokenType.Integer: return jVal.Value<int>();
-                // JSON floats become float here, so precision beyond single precision is lost.
-                case JTokenType.Float : return jVal.Value<float>();
-                case JTokenType.String: return jVal.Value<string>();
-                case JTokenType.Boolean: return jVal.Value<bool>();
-                case JTokenType.Date: return jVal.Value<DateTimeOffset>();
-                case JTokenType.Bytes: return jVal.Value<byte[]>();
-                case JTokenType.Guid: return jVal.Value<Guid>();
-               default: return null;
-            }
+                    p => ConvertToValue(p.Value, p.Name, ((MapSchema)schema).ValueSchema));
         }
 
         private static object MakeGenericArray(JToken val, Schema avroSchema)

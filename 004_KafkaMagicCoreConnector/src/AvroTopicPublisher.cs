@@ -26,10 +26,10 @@ namespace KafkaMagic.Core.Connector
         private readonly KafkaClusterConfiguration _config;
         private readonly IEnumerable<KeyValuePair<string, string>> _prConfig;
         /// <summary>
-        /// Holds one producer per CLR value type, shared across calls; entries are never removed or
-        /// disposed here.
+        /// Holds one producer per CLR value type and subject name strategy, shared across calls;
+        /// entries are disposed with the publisher.
         /// </summary>
-        private readonly ConcurrentDictionary<Type, object> _producerPool = new ConcurrentDictionary<Type, object>();
+        private readonly ConcurrentDictionary<(Type, SubjectNameStrategyEx), object> _producerPool = new ConcurrentDictionary<(Type, SubjectNameStrategyEx), object>();
 
         public AvroTopicPublisher(KafkaClusterConfiguration config, string topic, CompressionType producerCompressionType, int? producerCompressionLevel)
         {
@@ -131,12 +131,13 @@ namespace KafkaMagic.Core.Connector
         }
 
         /// <summary>
-        /// Producers are keyed by type alone, so the first strategy used for a given T sticks to
-        /// that cached producer even if a later call asks for another strategy.
+        /// Producers are keyed by type and strategy, so a raw byte[] producer of the Null strategy
+        /// and a serializing one of another strategy are kept apart.
         /// </summary>
         private IProducer<byte[],T> GetTypeProducer<T>(SubjectNameStrategyEx subjectNameStrategy)
         {
-            if (_producerPool.TryGetValue(typeof(T), out var typeProducer))
+            var poolKey = (typeof(T), subjectNameStrategy);
+            if (_producerPool.TryGetValue(poolKey, out var typeProducer))
             {
                 return (IProducer<byte[], T>)typeProducer;
             }
@@ -146,8 +147,12 @@ namespace KafkaMagic.Core.Connector
                 // For null value schema, skip serializer setup.
                 IProducer<byte[], byte[]> producer = new ProducerBuilder<byte[], byte[]>(_prConfig).Build();
                 // If two threads race, both build a producer and only one is stored; the other is
-                // returned but never cached or disposed.
-                _producerPool.TryAdd(typeof(T), producer);
+                // disposed and the stored one returned.
+                if (!_producerPool.TryAdd(poolKey, producer))
+                {
+                    producer.Dispose();
+                    return (IProducer<byte[], T>)_producerPool[poolKey];
+                }
                 return (IProducer<byte[], T>)producer;
             }
 
@@ -160,14 +165,21 @@ namespace KafkaMagic.Core.Connector
 
             IProducer<byte[], T> newProducer = new ProducerBuilder<byte[], T>(_prConfig)
             .SetValueSerializer(new AvroSerializer<T>(_schemaRegistryClient, serializerConfig)).Build();
-            _producerPool.TryAdd(typeof(T), newProducer);
+            if (!_producerPool.TryAdd(poolKey, newProducer))
+            {
+                newProducer.Dispose();
+                return (IProducer<byte[], T>)_producerPool[poolKey];
+            }
 
             return newProducer;
         }
 
         public void Dispose()
         {
-            // Do nothing, DoubleCachedSchemaRegistryClient manages this instance.
+            // The schema registry client is left alone: DoubleCachedSchemaRegistryClient manages
+            // that instance. The pooled producers are this publisher's own.
+            foreach (var producer in _producerPool.Values)
+                ((IDisposable)producer).Dispose();
         }
     }
 }

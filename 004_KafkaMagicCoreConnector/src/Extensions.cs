@@ -177,14 +177,13 @@ namespace KafkaMagic.Core.Connector
         }
 
         /// <summary>
-        /// Reads SchemaRegistry.SchemaRegistryUrl without a null check, so a profile with no
-        /// SchemaRegistry section throws here despite the later ?. operators.
+        /// A profile with no SchemaRegistry section gives settings without a URL.
         /// </summary>
         public static SchemaRegistryConfig GetSchemaRegistryConfig(this KafkaClusterConfiguration kConfig)
         {
             var schemaRegistryConfig = new SchemaRegistryConfig
             {
-                Url = kConfig.SchemaRegistry.SchemaRegistryUrl,
+                Url = kConfig.SchemaRegistry?.SchemaRegistryUrl,
                 BasicAuthCredentialsSource = kConfig.SchemaRegistry?.SchemaRegistryBasicAuthCredentialsSource == null ? null : (AuthCredentialsSource?)kConfig.SchemaRegistry.SchemaRegistryBasicAuthCredentialsSource,
                 BasicAuthUserInfo = kConfig.SchemaRegistry?.SchemaRegistryBasicAuthUserInfo
             };
@@ -271,14 +270,14 @@ namespace KafkaMagic.Core.Connector
         }
 
         /// <summary>
-        /// Produces the same settings as GetSchemaRegistryConfig, including the same unguarded read
+        /// Produces the same settings as GetSchemaRegistryConfig, including the same guarded read
         /// of SchemaRegistry.
         /// </summary>
         public static SchemaRegistryConfig ToSchemaRegistryConfig(this KafkaClusterConfiguration config)
         {
             var schemaRegistryConfig = new SchemaRegistryConfig
             {
-                Url = config.SchemaRegistry.SchemaRegistryUrl,
+                Url = config.SchemaRegistry?.SchemaRegistryUrl,
                 BasicAuthCredentialsSource = config.SchemaRegistry?.SchemaRegistryBasicAuthCredentialsSource == null ? null : (AuthCredentialsSource?)config.SchemaRegistry.SchemaRegistryBasicAuthCredentialsSource,
                 BasicAuthUserInfo = config.SchemaRegistry?.SchemaRegistryBasicAuthUserInfo
             };

@@ -231,13 +231,16 @@ namespace KafkaMagic.Core.Connector
                 long startOffset = !ascending ? Math.Max(bounds.LowIncl!.Value, bounds.HighIncl!.Value - descendingBufferLength + 1) : bounds.LowIncl!.Value;
                 TopicPartitionOffset topicPartitionOffset = new(topic, new Partition(bounds.PartitionId), new Offset(startOffset));
 
+                // The filter is made before the consumer, so a script that fails to compile leaves
+                // no consumer behind.
+                IMessageFilter filter = string.IsNullOrWhiteSpace(filterScript) ? null : _filterFactory.CreateFilter(filterScript);
                 var builder = new ConsumerBuilder<byte[], byte[]>(consumerConfig);
                 var consumer = builder.Build();
                 consumer.Assign(new[] { topicPartitionOffset });
                 consumers.Add(bounds.PartitionId, new ConsumerBuffer
                 {
                     Consumer = consumer,
-                    Filter = string.IsNullOrWhiteSpace(filterScript) ? null : _filterFactory.CreateFilter(filterScript),
+                    Filter = filter,
                     SearchBoundaries = bounds,
                     StartOffsetIncl = null,
                     EndOffsetIncl = null,
@@ -309,6 +312,7 @@ namespace KafkaMagic.Core.Connector
                     // The original bytes and schema id are copied onto whatever the filter
                     // returned. This lets the mover later tell unchanged bytes from changed ones.
                     filterResult.OriginalMessageBytes = messageContext.OriginalMessageBytes;
+                    filterResult.OriginalHeaders = messageContext.OriginalHeaders;
                     filterResult.OriginalSchemaId = messageContext.OriginalSchemaId;
                     processFoundMessage.Invoke(filterResult);
                 }
@@ -621,6 +625,7 @@ namespace KafkaMagic.Core.Connector
                 SchemaType = messageSchemaData.SchemaType,
                 Key = consumeResult.Message.Key,
                 Headers = GetMessageHeaders(consumeResult.Message.Headers),
+                OriginalHeaders = consumeResult.Message.Headers?.GroupBy(h => h.Key).ToDictionary(g => g.Key, g => g.First().GetValueBytes()),
                 Message = messageSchemaData.Message,
                 OriginalMessageBytes = consumeResult.Message.Value,
                 Error = messageSchemaData.Error,
@@ -1014,8 +1019,8 @@ namespace KafkaMagic.Core.Connector
 
                 var subjectNameStrategy = (SubjectNameStrategyEx)work.SubjectNameStrategy;
                 // Header values are re-encoded as UTF-8. Headers whose values could not be decoded
-                // were stored as null on read.
-                List<MessageHeader>? headers = context.Headers?.Select(p => new MessageHeader { Key = p.Key, Value = Encoding.UTF8.GetBytes(p.Value) }).ToList();
+                // were stored as null on read and stay null.
+                List<MessageHeader>? headers = context.Headers?.Select(p => new MessageHeader { Key = p.Key, Value = p.Value == null ? null : Encoding.UTF8.GetBytes(p.Value) }).ToList();
                 publisher.PublishAsync(context.Message, context.Key, headers, null, schema, subjectNameStrategy).Wait();
             }
             finally
@@ -1094,7 +1099,10 @@ namespace KafkaMagic.Core.Connector
             try
             {
                 publisher = new BinaryTopicPublisher(topic, targetConfig, work.CompressionType, work.CompressionLevel);
-                List<MessageHeader> headers = context.Headers?.Select(p => new MessageHeader { Key = p.Key, Value = Encoding.UTF8.GetBytes(p.Value) }).ToList();
+                // A header whose text is as read keeps its bytes as read, binary ones and nulls too.
+                List<MessageHeader> headers = context.Headers?.Select(p => new MessageHeader { Key = p.Key,
+                    Value = context.OriginalHeaders != null && context.OriginalHeaders.TryGetValue(p.Key, out var bytes) && ConvertBytesToString(bytes) == p.Value
+                        ? bytes : p.Value == null ? null : Encoding.UTF8.GetBytes(p.Value) }).ToList();
                 publisher.PublishAsync(data, context.Key, headers, null, null, default).Wait();
             }
             finally

@@ -87,6 +87,29 @@ public class PublishTests
     }
 
     [Fact]
+    public async Task AvroFixedMapsUnionsAndDateLikeStringsArePublishedAsGiven()
+    {
+        var topic = AppFixture.NewName("shapes");
+        await _app.CreateTopicAsync(topic);
+        await RegisterAsync(topic + "-value", "{\"type\":\"record\",\"name\":\"Shapes\",\"fields\":[{\"name\":\"f\",\"type\":{\"type\":\"fixed\",\"name\":\"Two\",\"size\":2}}," +
+            "{\"name\":\"m\",\"type\":{\"type\":\"map\",\"values\":\"long\"}},{\"name\":\"u\",\"type\":[\"null\",\"long\",\"double\"]}]}", "Avro");
+        var shapes = await Publish(new() { Topic = topic, UseSchema = "Topic", Data = "{\"f\":[1,2],\"m\":{\"big\":5000000000},\"u\":1.5}" });
+        Assert.True(shapes.Data, string.Join(", ", shapes.Errors ?? new()));
+        var wrong = await Publish(new() { Topic = topic, UseSchema = "Topic", Data = "{\"f\":[1,2],\"m\":{},\"u\":\"x\"}" });
+        Assert.False(wrong.Data);
+
+        var dates = AppFixture.NewName("dates");
+        await _app.CreateTopicAsync(dates);
+        await RegisterAsync(dates + "-value", "\"string\"", "Avro");
+        Assert.True((await Publish(new() { Topic = dates, UseSchema = "Topic", Data = "\"2024-01-02T03:04:05Z\"" })).Data);
+
+        var read = Message(Assert.Single(await _app.ReadTopicAsync(topic, useSchema: true)));
+        Assert.Equal(5000000000, (long)read["m"]!["big"]!);
+        Assert.Equal(1.5, (double)read["u"]!);
+        Assert.Equal("\"2024-01-02T03:04:05Z\"", (string)Assert.Single(await _app.ReadTopicAsync(dates, useSchema: true))["Message"]!);
+    }
+
+    [Fact]
     public async Task ValidateOnlyChecksTheSchemaAndPublishesNothing()
     {
         var topic = AppFixture.NewName("valid");

@@ -1,4 +1,6 @@
+using KafkaMagic.Core.Connector;
 using KafkaMagic.Core.Types;
+using KafkaMagic.Core.Types.Config;
 using KafkaMagic.Core.Types.Query;
 using KafkaMagic.Core.UiApi.Controllers;
 using KafkaMagic.Core.UiApi.Model;
@@ -215,6 +217,27 @@ public class QueryTests
         var read = await _app.ReadTopicAsync(target, useSchema: true);
         Assert.Equal(12, read.Count);
         Assert.All(read, m => Assert.Equal(id, (int)m["SchemaId"]!));
+    }
+
+    [Fact]
+    public async Task MovingKeepsNullAndBinaryHeaders()
+    {
+        var topic = AppFixture.NewName("headers");
+        foreach (var name in new[] { topic, topic + "-exact", topic + "-text" })
+            await _app.CreateTopicAsync(name);
+        await _app.Controller<TopicPublishController>().PublishToTopic(new() { ClusterId = _app.ClusterId, Topic = topic, UseContext = true,
+            Data = "{\"Headers\":{\"none\":null,\"bin\":[0,255]},\"Message\":1}" });
+        MovingRequest Move(string target, bool exact) => new() { ClusterId = _app.ClusterId, Topic = topic, MaxResults = 10, TargetClusterId = _app.ClusterId, TargetTopic = target, CopyExactBytes = exact };
+        Assert.Equal(OperationStatus.Success, (OperationStatus)(int)(await RunMoveAsync(Move(topic + "-exact", true)))["status"]!);
+        Assert.Equal(OperationStatus.Success, (OperationStatus)(int)(await RunMoveAsync(Move(topic + "-text", false)))["status"]!);
+
+        using var consumer = new Confluent.Kafka.ConsumerBuilder<byte[], byte[]>(new KafkaClusterConfiguration { BootstrapServers = _app.Broker.BootstrapServers }.GetConsumerConfig()).Build();
+        consumer.Assign(new Confluent.Kafka.TopicPartitionOffset(topic + "-exact", 0, 0));
+        var copied = consumer.Consume(TimeSpan.FromSeconds(10));
+        Assert.Null(copied.Message.Headers.GetLastBytes("none"));
+        Assert.Equal(new byte[] { 0, 255 }, copied.Message.Headers.GetLastBytes("bin"));
+        var text = Assert.Single(await _app.ReadTopicAsync(topic + "-text"));
+        Assert.Equal(JTokenType.Null, text["Headers"]!["none"]!.Type);
     }
 
     private async Task<JObject> RunMoveAsync(MovingRequest request)

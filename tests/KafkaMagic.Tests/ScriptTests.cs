@@ -74,6 +74,10 @@ public class ScriptTests
         var metadata = await _app.PostAsync("/api/cluster/metadata", new { ClusterId = _app.ClusterId });
         Assert.DoesNotContain(metadata["data"]!["topics"]!, t => (string)t["topic"]! == topic);
 
+        var withSchema = await RunAsync($"createTopic('local', '{topic}', 1, 1, {{ type: 'record', name: 'S', fields: [] }}); return JSON.parse(getAvroSchema('local', '{topic}')).name;", validateOnly: true);
+        Assert.True(withSchema.Status == OperationStatus.Success, withSchema.ExceptionMessage);
+        Assert.Equal("S", (string)JArray.Parse(withSchema.Results)[0]!);
+
         var twice = await RunAsync($"createTopic('local', '{topic}', 1, 1); createTopic('local', '{topic}', 1, 1);", validateOnly: true);
         Assert.Equal(OperationStatus.Failed, twice.Status);
         Assert.Contains($"createTopic: Topic '{topic}' already exists.", twice.ExceptionMessage);

@@ -18,6 +18,10 @@ public class MessageContext
     public string? Message { get; set; }
     public byte[]? OriginalMessageBytes { get; set; }
     /// <summary>
+    /// Header values as read, by key, so an exact copy can send the bytes that Headers shows as text.
+    /// </summary>
+    public IDictionary<string, byte[]?>? OriginalHeaders { get; set; }
+    /// <summary>
     /// Set when the script asks for the original bytes; the filter wrapper then nulls Message.
     /// </summary>
     public bool CopyOriginalMessageBytes { get; set; }
