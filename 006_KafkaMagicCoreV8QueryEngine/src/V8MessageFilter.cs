@@ -28,6 +28,8 @@ namespace KafkaMagic.Core.V8QueryEngine
             }
             catch (Exception ex)
             {
+                // No instance reaches the caller, so the engine is released here.
+                _engine?.Dispose();
                 throw new QueryEngineException("MessageFilter: invalid JavaScript. " + ex.Message);
             }
         }

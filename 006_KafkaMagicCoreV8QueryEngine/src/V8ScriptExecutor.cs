@@ -8,7 +8,7 @@ using Microsoft.ClearScript.V8;
 
 namespace KafkaMagic.Core.V8QueryEngine
 {
-    public class V8ScriptExecutor : IScriptEcecutor
+    public class V8ScriptExecutor : IScriptEcecutor, IDisposable
     {
         private const string ScriptExecuteFunctionName = "automationScriptExecute_BB0D322BD8EB403D";
         private readonly V8ScriptEngine _engine;
@@ -47,5 +47,9 @@ namespace KafkaMagic.Core.V8QueryEngine
             return stdoutText?.ToString();
         }
 
+        public void Dispose()
+        {
+            _engine?.Dispose();
+        }
     }
 }

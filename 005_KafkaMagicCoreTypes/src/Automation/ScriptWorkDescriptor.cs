@@ -97,6 +97,8 @@ namespace KafkaMagic.Core.Types.Automation
                 }
                 finally
                 {
+                    // The executor runs one script, so its engine is released when it ends.
+                    (ScriptEcecutor as IDisposable)?.Dispose();
                     // Cancelling the timeout source wakes the watchdog at once, so it does not
                     // wait out the full timeout.
                     WorkCompleted = true;
