@@ -55,8 +55,8 @@ namespace KafkaMagic.Core.Types.Automation
             // A new source per run; CancelWork returns false until this has been assigned.
             _workCancellationSource = new CancellationTokenSource();
             // The script sees one token that fires on application shutdown, user cancellation or
-            // timeout.
-            var combinedWorkCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(appStoppingToken, _workCancellationSource.Token);
+            // timeout. Disposed when the run ends, which unlinks it from the app-stopping token.
+            using var combinedWorkCancellationSource = CancellationTokenSource.CreateLinkedTokenSource(appStoppingToken, _workCancellationSource.Token);
             // Disposed only after both tasks finish, because the awaited WhenAll keeps it in
             // scope.
             using var timeoutCancellationSource = new CancellationTokenSource();

@@ -53,13 +53,14 @@ public class QueryWorkDescriptor : IQueuedWorkItem
 
     /// <summary>
     /// The linked source is created here, so canceling through CancelWork stops the action only
-    /// after this call.
+    /// after this call. It is disposed when the action ends, which unlinks it from the
+    /// app-stopping token.
     /// </summary>
-    public Task RunWorkAsync(CancellationToken appStoppingToken)
+    public async Task RunWorkAsync(CancellationToken appStoppingToken)
     {
-        _combinedCancellationSource =
-            CancellationTokenSource.CreateLinkedTokenSource(appStoppingToken, _workCancellationSource.Token);
-        return WorkActionAsync(this, _combinedCancellationSource.Token);
+        using (_combinedCancellationSource =
+            CancellationTokenSource.CreateLinkedTokenSource(appStoppingToken, _workCancellationSource.Token))
+            await WorkActionAsync(this, _combinedCancellationSource.Token);
     }
 
     /// <summary>
