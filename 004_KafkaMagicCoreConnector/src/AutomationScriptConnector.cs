@@ -836,17 +836,17 @@ namespace KafkaMagic.Core.Connector
         }
 
         public string Search(bool validateOnly, string clusterName, string topicName, bool useSchema, int maxResults, FilterFunctionCallback filter
-            , DateTime? minTimestamp, DateTime? maxTimestamp, string partsOffsetJson, bool collectResults, bool accending)
+            , DateTime? minTimestamp, DateTime? maxTimestamp, string partsOffsetJson, bool collectResults, bool ascending)
         {
             var clusterConfig = GetClusterConfigObject(clusterName, "topic.search");
-            return Search(validateOnly, clusterConfig, topicName, useSchema, maxResults, filter, minTimestamp, maxTimestamp, partsOffsetJson, collectResults, accending);
+            return Search(validateOnly, clusterConfig, topicName, useSchema, maxResults, filter, minTimestamp, maxTimestamp, partsOffsetJson, collectResults, ascending);
         }
 
         public string SearchCO(bool validateOnly, string clusterConfigJson, string topicName, bool useSchema, int maxResults, FilterFunctionCallback filter
-            , DateTime? minTimestamp, DateTime? maxTimestamp, string partsOffsetJson, bool collectResults, bool accending)
+            , DateTime? minTimestamp, DateTime? maxTimestamp, string partsOffsetJson, bool collectResults, bool ascending)
         {
             var clusterConfig = ConvertToClusterConfigObject(clusterConfigJson, "topic.search");
-            return Search(validateOnly, clusterConfig, topicName, useSchema, maxResults, filter, minTimestamp, maxTimestamp, partsOffsetJson, collectResults, accending);
+            return Search(validateOnly, clusterConfig, topicName, useSchema, maxResults, filter, minTimestamp, maxTimestamp, partsOffsetJson, collectResults, ascending);
         }
 
         /// <summary>
@@ -854,7 +854,7 @@ namespace KafkaMagic.Core.Connector
         /// the topic and collects matches only when collectResults is true.
         /// </summary>
         private string Search(bool validateOnly, KafkaClusterConfiguration clusterConfig, string topicName, bool useSchema, int maxResults, FilterFunctionCallback filter
-            , DateTime? minTimestamp, DateTime? maxTimestamp, string partsOffsetJson, bool collectResults, bool accending)
+            , DateTime? minTimestamp, DateTime? maxTimestamp, string partsOffsetJson, bool collectResults, bool ascending)
         {
             ValidateTopicName(topicName, "topic.search");
 
@@ -881,7 +881,7 @@ namespace KafkaMagic.Core.Connector
                         .Select(p => new PartitionOffsetsRequest() { PartitionId = p.PartitionId, OffsetHighExcl = p.MaxOffset + 1, OffsetLow = p.MinOffset }).ToList();
                 }
                 var boundaries = _topicClient.GetTopicBoundariesAsync(clusterConfig, topicName, parts, minTimestamp, maxTimestamp, false, CancellationToken).Result;
-                _topicClient.ReadFilteredMessagesFromTopicAsync(clusterConfig, topicName, boundaries, accending, filter
+                _topicClient.ReadFilteredMessagesFromTopicAsync(clusterConfig, topicName, boundaries, ascending, filter
                             , maxResults, useSchema
                             , (ctx) => { if (collectResults) foundMessages.Add(ctx); }
                             , CancellationToken).Wait();

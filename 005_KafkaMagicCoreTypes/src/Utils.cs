@@ -46,12 +46,12 @@ public static class Utils
     /// result is deterministic across runs, unlike string.GetHashCode, and an empty string returns
     /// the seed as text.
     /// </summary>
-    public static string UniqueHash(this string read)
+    public static string UniqueHash(this string value)
     {
         ulong hashedValue = 3074457345618258791;
-        for(int i=0; i < read.Length; i++)
+        for(int i=0; i < value.Length; i++)
         {
-            hashedValue += read[i];
+            hashedValue += value[i];
             hashedValue *= 3074457345618258799;
         }
         return hashedValue.ToString();
@@ -63,17 +63,7 @@ public static class Utils
     /// </summary>
     public static string Json(this MessageContext context)
     {
-        var ts = context.Timestamp.ToUniversalTime();
-        var topic = context.Topic;
-        var partition = context.Partition;
-        var offset = context.Offset;
-        var schemaId = context.SchemaId;
-        var schemaType = context.SchemaType;
-        var key = context.Key?.Select(b => (long)b);
-        var headers = context.Headers;
-        var message = context.Message;
-        
-        var result = new { Timestamp = ts, Topic = topic, Partition = partition, Offset = offset, SchemaId = schemaId, SchemaType = schemaType, Key = key, Headers = headers, Message = message, Error = context.Error };
+        var result = new { Timestamp = context.Timestamp.ToUniversalTime(), context.Topic, context.Partition, context.Offset, context.SchemaId, context.SchemaType, Key = context.Key?.Select(b => (long)b), context.Headers, context.Message, context.Error };
         return JsonConvert.SerializeObject(result);
     }
     
@@ -132,12 +122,10 @@ public static class Utils
         var message = context["Message"];
         if (message != null)
         {
-            var result = message.ToString();
-            context["Message"] = result;
+            context["Message"] = message.ToString();
         }
         
-        var res = context.ToObject<MessageContext>();
-        return res;
+        return context.ToObject<MessageContext>();
     }
     
     /// <summary>

@@ -8,7 +8,7 @@ namespace KafkaMagic.Core.Types.Automation
     /// Receives the message context as JSON and returns the filtered context as JSON, or null to
     /// drop the message.
     /// </summary>
-    public delegate string FilterFunctionCallback(string script);
+    public delegate string FilterFunctionCallback(string contextJson);
     public class AutomationFilter : IMessageFilter
     {
         private readonly FilterFunctionCallback _filter;

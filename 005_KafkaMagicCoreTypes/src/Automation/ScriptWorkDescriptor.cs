@@ -61,7 +61,7 @@ namespace KafkaMagic.Core.Types.Automation
             // scope.
             using var timeoutCancellationSource = new CancellationTokenSource();
 
-            var t1 = Task.Factory.StartNew(() =>
+            var scriptTask = Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -107,7 +107,7 @@ namespace KafkaMagic.Core.Types.Automation
                 }
             });
 
-            var t2 = Task.Factory.StartNew(() =>
+            var watchdogTask = Task.Factory.StartNew(() =>
             {
                 // Returns early when the script completes, otherwise after ScriptTimeout elapses.
                 timeoutCancellationSource.Token.WaitHandle.WaitOne(ScriptTimeout);
@@ -115,7 +115,7 @@ namespace KafkaMagic.Core.Types.Automation
                 if (false == WorkCompleted) _workCancellationSource.Cancel();
             });
 
-            await Task.WhenAll(t1, t2);
+            await Task.WhenAll(scriptTask, watchdogTask);
         }
 
         /// <summary>

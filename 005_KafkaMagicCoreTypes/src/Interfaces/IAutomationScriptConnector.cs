@@ -53,15 +53,15 @@ public interface IAutomationScriptConnector
     /// partsOffsetJson holds per-partition offset bounds; the filter callback decides which
     /// messages match and maxResults caps the count.
     /// </summary>
-    string Search(bool validateOnly, string clusterName, string topicName, bool isAvro, int maxResults, FilterFunctionCallback filter, DateTime? minTimestamp, DateTime? maxTimestamp, string partsOffsetJson, bool collectResults, bool accending);
-    string SearchCO(bool validateOnly, string clusterConfigJson, string topicName, bool isAvro, int maxResults, FilterFunctionCallback filter, DateTime? minTimestamp, DateTime? maxTimestamp, string partsOffsetJson, bool collectResults, bool accending);
-    void PublishMessage(bool validateOnly, string clusterName, string topicName, string msgCtxJson, bool isAvro, string optionsJson);
-    void PublishMessageCO(bool validateOnly, string clusterConfigJson, string topicName, string msgCtxJson, bool isAvro, string optionsJson);
+    string Search(bool validateOnly, string clusterName, string topicName, bool useSchema, int maxResults, FilterFunctionCallback filter, DateTime? minTimestamp, DateTime? maxTimestamp, string partsOffsetJson, bool collectResults, bool ascending);
+    string SearchCO(bool validateOnly, string clusterConfigJson, string topicName, bool useSchema, int maxResults, FilterFunctionCallback filter, DateTime? minTimestamp, DateTime? maxTimestamp, string partsOffsetJson, bool collectResults, bool ascending);
+    void PublishMessage(bool validateOnly, string clusterName, string topicName, string msgCtxJson, bool useSchema, string optionsJson);
+    void PublishMessageCO(bool validateOnly, string clusterConfigJson, string topicName, string msgCtxJson, bool useSchema, string optionsJson);
     /// <summary>
     /// msgCtxArrJson is a JSON array of message contexts published in one call.
     /// </summary>
-    void PublishMessages(bool validateOnly, string clusterName, string topicName, string msgCtxArrJson, bool isAvro, string optionsJson);
-    void PublishMessagesCO(bool validateOnly, string clusterConfigJson, string topicName, string msgCtxArrJson, bool isAvro, string optionsJson);
+    void PublishMessages(bool validateOnly, string clusterName, string topicName, string msgCtxArrJson, bool useSchema, string optionsJson);
+    void PublishMessagesCO(bool validateOnly, string clusterConfigJson, string topicName, string msgCtxArrJson, bool useSchema, string optionsJson);
     string GetTopicStats(bool validateOnly, string clusterName, string topicName);
     string GetTopicStatsCO(bool validateOnly, string clusterConfigJson, string topicName);
 }

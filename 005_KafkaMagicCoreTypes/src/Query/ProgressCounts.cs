@@ -28,7 +28,6 @@ public class ProgressCounts
     /// </summary>
     public double GetProgress()
     {
-        double total = (double)_processed;
-        return 100.0d * total / Total;
+        return 100.0d * _processed / Total;
     }
 }

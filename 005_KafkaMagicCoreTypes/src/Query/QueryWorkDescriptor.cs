@@ -68,8 +68,7 @@ public class QueryWorkDescriptor : IQueuedWorkItem
     /// </summary>
     public List<PartitionProgressPointer> GetState()
     {
-        var boundaries = Boundaries.Select(b => b.GetCurrentPointer()).ToList();
-        return boundaries;
+        return Boundaries.Select(b => b.GetCurrentPointer()).ToList();
     }
 
     /// <summary>
@@ -154,7 +153,7 @@ public class SearchBoundaries
                 PartitionId = PartitionId,
                 Offset = _currentOffset,
                 Timestamp = _currentTimestamp,
-                Total = HighIncl.HasValue && LowIncl.HasValue ? HighIncl.Value - LowIncl.Value + 1 : 0l
+                Total = HighIncl.HasValue && LowIncl.HasValue ? HighIncl.Value - LowIncl.Value + 1 : 0L
                 , Processed = _processed
                 , Found = _found
             };
