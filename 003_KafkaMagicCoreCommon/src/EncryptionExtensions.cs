@@ -71,7 +71,6 @@ namespace KafkaMagic.Core.Common
             if (aesKey == null || !aesKey.Any()) return encryptedText;
             if (encryptedText == null) return null;
             var inputBuffer = Convert.FromBase64String(encryptedText);
-            var inputBufferWithIV = new byte[inputBuffer.Length];
 
             using (var aes = Aes.Create())
             {
@@ -79,26 +78,24 @@ namespace KafkaMagic.Core.Common
                 var iv = new byte[aes.IV.Length];
                 // Sized from the whole input minus the IV prefix; input shorter than the IV makes
                 // this length negative and throws.
-                var inputBuffer2 = new byte[inputBufferWithIV.Length - iv.Length];
+                var cipherBuffer = new byte[inputBuffer.Length - iv.Length];
 
                 // The first IV-length bytes are the IV written by Encrypt; the rest is ciphertext.
                 Array.ConstrainedCopy(inputBuffer, 0, iv, 0, iv.Length);
-                Array.ConstrainedCopy(inputBuffer, iv.Length, inputBuffer2, 0, inputBuffer2.Length);
+                Array.ConstrainedCopy(inputBuffer, iv.Length, cipherBuffer, 0, cipherBuffer.Length);
 
                 aes.IV = iv;
 
-                using (var encryptor = aes.CreateDecryptor(aes.Key, aes.IV))
+                using (var decryptor = aes.CreateDecryptor(aes.Key, aes.IV))
                 using (var outputStream = new MemoryStream())
                 {
-                    using (var cryptoStream = new CryptoStream(outputStream, encryptor, CryptoStreamMode.Write))
-                    using (var inputStream = new MemoryStream(inputBuffer2))
+                    using (var cryptoStream = new CryptoStream(outputStream, decryptor, CryptoStreamMode.Write))
+                    using (var inputStream = new MemoryStream(cipherBuffer))
                     {
                         inputStream.CopyTo(cryptoStream);
                     }
 
-                    var resultBuffer = outputStream.ToArray();
-
-                    return Encoding.UTF8.GetString(resultBuffer);
+                    return Encoding.UTF8.GetString(outputStream.ToArray());
                 }
             }
         }

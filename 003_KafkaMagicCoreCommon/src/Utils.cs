@@ -42,15 +42,15 @@ namespace KafkaMagic.Core.Common
         /// The ulong arithmetic wraps silently on overflow, which the hash relies on. Equal strings
         /// always give equal results; distinct strings are not guaranteed distinct.
         /// </summary>
-        public static string UniqueHash(this string read)
+        public static string UniqueHash(this string value)
         {
-            ulong unchecked_value = 3074457345618258791L;
-            for (int i = 0; i < read.Length; i++)
+            ulong hashedValue = 3074457345618258791L;
+            for (int i = 0; i < value.Length; i++)
             {
-                unchecked_value += read[i];
-                unchecked_value *= 3074457345618258799L;
+                hashedValue += value[i];
+                hashedValue *= 3074457345618258799L;
             }
-            return unchecked_value.ToString();
+            return hashedValue.ToString();
         }
 
         public static string Json(this MessageContext context)
