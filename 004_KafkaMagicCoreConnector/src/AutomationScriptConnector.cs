@@ -373,7 +373,7 @@ namespace KafkaMagic.Core.Connector
         {
             try
             {
-                var schema = Avro.Schema.Parse(avroSchema);
+                Avro.Schema.Parse(avroSchema);
             }
             catch (SchemaParseException ex)
             {
@@ -464,17 +464,17 @@ namespace KafkaMagic.Core.Connector
                 return DeleteSchema(validateOnly, clusterConfig.SchemaRegistry, subject);
         }
 
-        public int[]? DeleteSchemaCO(bool validateOnly, string schRegryConfigJson, string subject)
+        public int[]? DeleteSchemaCO(bool validateOnly, string schemaConfigJson, string subject)
         {
-            if (string.IsNullOrWhiteSpace(schRegryConfigJson))
+            if (string.IsNullOrWhiteSpace(schemaConfigJson))
                 throw new ApplicationException($"deleteSchema: Schema Registry configuration object is required.");
 
-            var schRegryConfig = JsonConvert.DeserializeObject<KafkaClusterSchemaRegistryConfiguration>(schRegryConfigJson);
+            var schemaConfig = JsonConvert.DeserializeObject<KafkaClusterSchemaRegistryConfiguration>(schemaConfigJson);
             // Also returns null when the JSON yields no registry URL.
-            if (string.IsNullOrWhiteSpace(schRegryConfig?.SchemaRegistryUrl))
+            if (string.IsNullOrWhiteSpace(schemaConfig?.SchemaRegistryUrl))
                 return null;
 
-            return DeleteSchema(validateOnly, schRegryConfig, subject);
+            return DeleteSchema(validateOnly, schemaConfig, subject);
         }
 
         /// <summary>
@@ -498,16 +498,16 @@ namespace KafkaMagic.Core.Connector
                 return DeleteSchemaVersion(validateOnly, clusterConfig.SchemaRegistry, subject, version);
         }
 
-        public int[]? DeleteSchemaVersionCO(bool validateOnly, string schRegryConfigJson, string subject, int? version)
+        public int[]? DeleteSchemaVersionCO(bool validateOnly, string schemaConfigJson, string subject, int? version)
         {
-            if (string.IsNullOrWhiteSpace(schRegryConfigJson))
+            if (string.IsNullOrWhiteSpace(schemaConfigJson))
                 throw new ApplicationException($"deleteSchemaVersion: Schema Registry configuration object is required.");
 
-            var schRegryConfig = JsonConvert.DeserializeObject<KafkaClusterSchemaRegistryConfiguration>(schRegryConfigJson);
-            if (string.IsNullOrWhiteSpace(schRegryConfig?.SchemaRegistryUrl))
+            var schemaConfig = JsonConvert.DeserializeObject<KafkaClusterSchemaRegistryConfiguration>(schemaConfigJson);
+            if (string.IsNullOrWhiteSpace(schemaConfig?.SchemaRegistryUrl))
                 return null;
 
-            return DeleteSchemaVersion(validateOnly, schRegryConfig, subject, version);
+            return DeleteSchemaVersion(validateOnly, schemaConfig, subject, version);
         }
 
         /// <summary>
@@ -530,16 +530,16 @@ namespace KafkaMagic.Core.Connector
                 return GetSchemaById(validateOnly, clusterConfig.SchemaRegistry, schemaId);
         }
 
-        public string? GetSchemaByIdCO(bool validateOnly, string schRegryConfigJson, int schemaId)
+        public string? GetSchemaByIdCO(bool validateOnly, string schemaConfigJson, int schemaId)
         {
-            if (string.IsNullOrWhiteSpace(schRegryConfigJson))
+            if (string.IsNullOrWhiteSpace(schemaConfigJson))
                 throw new ApplicationException($"getSchemaById: Schema Registry configuration object is required.");
 
-            var schRegryConfig = JsonConvert.DeserializeObject<KafkaClusterSchemaRegistryConfiguration>(schRegryConfigJson);
-            if (string.IsNullOrWhiteSpace(schRegryConfig?.SchemaRegistryUrl))
+            var schemaConfig = JsonConvert.DeserializeObject<KafkaClusterSchemaRegistryConfiguration>(schemaConfigJson);
+            if (string.IsNullOrWhiteSpace(schemaConfig?.SchemaRegistryUrl))
                 return null;
 
-            return GetSchemaById(validateOnly, schRegryConfig, schemaId);
+            return GetSchemaById(validateOnly, schemaConfig, schemaId);
         }
 
         /// <summary>
@@ -562,16 +562,16 @@ namespace KafkaMagic.Core.Connector
                 return GetSchema(validateOnly, clusterConfig.SchemaRegistry, subjectName, version);
         }
 
-        public string? GetSchemaCO(bool validateOnly, string schRegryConfigJson, string subjectName, int? version)
+        public string? GetSchemaCO(bool validateOnly, string schemaConfigJson, string subjectName, int? version)
         {
-            if (string.IsNullOrWhiteSpace(schRegryConfigJson))
+            if (string.IsNullOrWhiteSpace(schemaConfigJson))
                 throw new ApplicationException($"getSchema: Schema Registry configuration object is required.");
 
-            var schRegryConfig = JsonConvert.DeserializeObject<KafkaClusterSchemaRegistryConfiguration>(schRegryConfigJson);
-            if (string.IsNullOrWhiteSpace(schRegryConfig?.SchemaRegistryUrl))
+            var schemaConfig = JsonConvert.DeserializeObject<KafkaClusterSchemaRegistryConfiguration>(schemaConfigJson);
+            if (string.IsNullOrWhiteSpace(schemaConfig?.SchemaRegistryUrl))
                 return null;
 
-            return GetSchema(validateOnly, schRegryConfig, subjectName, version);
+            return GetSchema(validateOnly, schemaConfig, subjectName, version);
         }
 
         /// <summary>
@@ -605,16 +605,16 @@ namespace KafkaMagic.Core.Connector
         }
 
         [Obsolete]
-        public string? GetAvroSchemaCO(bool validateOnly, string schRegryConfigJson, string topicName, int? version)
+        public string? GetAvroSchemaCO(bool validateOnly, string schemaConfigJson, string topicName, int? version)
         {
-            if (string.IsNullOrWhiteSpace(schRegryConfigJson))
+            if (string.IsNullOrWhiteSpace(schemaConfigJson))
                 throw new ApplicationException($"getAvroSchema: Schema Registry configuration object is required.");
 
-            var schRegryConfig = JsonConvert.DeserializeObject<KafkaClusterSchemaRegistryConfiguration>(schRegryConfigJson);
-            if (string.IsNullOrWhiteSpace(schRegryConfig?.SchemaRegistryUrl))
+            var schemaConfig = JsonConvert.DeserializeObject<KafkaClusterSchemaRegistryConfiguration>(schemaConfigJson);
+            if (string.IsNullOrWhiteSpace(schemaConfig?.SchemaRegistryUrl))
                 return null;
 
-            return GetAvroSchema(validateOnly, schRegryConfig, topicName, version);
+            return GetAvroSchema(validateOnly, schemaConfig, topicName, version);
         }
 
         [Obsolete]
@@ -786,8 +786,7 @@ namespace KafkaMagic.Core.Connector
             }
             else
             {
-                var schemaId = _mgmtClient.CreateSchemaAsync(schemaConfig, subjectName, schema, schemaType, compatibility).Result;
-                return schemaId;
+                return _mgmtClient.CreateSchemaAsync(schemaConfig, subjectName, schema, schemaType, compatibility).Result;
             }
         }
 

@@ -51,8 +51,7 @@ namespace KafkaMagic.Core.Connector
             // into DateTime tokens before schema conversion. A non-object JSON root makes this
             // cast throw.
             var jObj = (JObject)JsonConvert.DeserializeObject(dataJson, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-            var rootRec = MakeGenericRecord(jObj, root);
-            return rootRec;
+            return MakeGenericRecord(jObj, root);
         }
 
         private static GenericRecord MakeGenericRecord(JObject jObj, Schema schema)
@@ -121,7 +120,7 @@ namespace KafkaMagic.Core.Connector
                 }
 
                 // A logical type not matched above falls back to its base type's plain conversion.
-                fldSchemaType = ((LogicalSchema)fldSchema).BaseSchema.Tag;
+                fldSchemaType = logicalSchema.BaseSchema.Tag;
             }
 
             // Check schema type

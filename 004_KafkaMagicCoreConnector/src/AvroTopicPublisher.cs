@@ -15,12 +15,12 @@ using CompressionType = KafkaMagic.Core.Types.Query.CompressionType;
 
 namespace KafkaMagic.Core.Connector
 {
+    /// <summary>
+    /// Publishes JSON messages as Avro using a registered schema; producers are created lazily
+    /// and kept per value type.
+    /// </summary>
     public partial class AvroTopicPublisher :  ITopicPublisher<string>, IDisposable
     {
-        /// <summary>
-        /// Publishes JSON messages as Avro using a registered schema; producers are created lazily
-        /// and kept per value type.
-        /// </summary>
         private readonly string _topic;
         private readonly ISchemaRegistryClient _schemaRegistryClient;
         private readonly KafkaClusterConfiguration _config;

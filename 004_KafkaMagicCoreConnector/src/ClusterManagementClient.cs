@@ -113,23 +113,22 @@ public class ClusterManagementClient : IClusterManagementClient
     {
         using var adminClient =
             new AdminClientBuilder(config.GetAdminConfig()).Build();
-        var metadata = adminClient.GetMetadata(_mgmtTimeout);
-        var result = metadata.ToClusterMetadata();
+        var result = adminClient.GetMetadata(_mgmtTimeout).ToClusterMetadata();
 
         if (!string.IsNullOrWhiteSpace(config.SchemaRegistry?.SchemaRegistryUrl))
         {
             // The registry is queried only when there is a URL and at least one topic to mark.
             if (result?.Topics?.Any() == true)
             {
-                var tops = await GetAllSchemaSubjectsAsync(config.SchemaRegistry);
-                foreach (var sub in tops)
+                var subjects = await GetAllSchemaSubjectsAsync(config.SchemaRegistry);
+                foreach (var subject in subjects)
                 {
                     // A topic is marked IsAvro only when a registry subject matches the
                     // topic-strategy value subject, that is "<topic>-value". Key-only subjects
                     // never mark a topic. Despite the flag's name, a JSON schema subject also sets
                     // it.
                     var topic = result.Topics.FirstOrDefault(t 
-                        => SubjectNameStrategy.Topic.ConstructValueSubjectName(t.Topic) == sub);
+                        => SubjectNameStrategy.Topic.ConstructValueSubjectName(t.Topic) == subject);
                     if (topic != null) topic.IsAvro = true;
                 }
             }
@@ -167,14 +166,13 @@ public class ClusterManagementClient : IClusterManagementClient
             Parallel.ForEach(tpPartitions, tpPtn =>
             {
                 var wo = topicConsumer.QueryWatermarkOffsets(tpPtn, _mgmtTimeout);
-                var po = new PartitionOffsets
+                cpos.Add(new PartitionOffsets
                 {
                     PartitionId = tpPtn.Partition.Value,
                     OffsetLow = wo.Low.Value,
                     // exclusive high
                     OffsetHighExcl =wo.High.Value
-                };
-                cpos.Add(po);
+                });
             });
             var pos = cpos.ToList();
 
@@ -183,14 +181,12 @@ public class ClusterManagementClient : IClusterManagementClient
         }
 
         // no offsets
-        var pos2 = tpPartitions.Select(tpPtn => new PartitionOffsets
+        return new TopicPartitions { Topic = topic, Partitions = tpPartitions.Select(tpPtn => new PartitionOffsets
         {
             PartitionId = tpPtn.Partition.Value,
             OffsetLow = 0,
             OffsetHighExcl = long.MaxValue
-        }).ToList();
-
-        return new TopicPartitions { Topic = topic, Partitions = pos2 };
+        }).ToList() };
     }
 
     private static void FixLowOffset(string topic, IConsumer<byte[], byte[]> topicConsumer, List<PartitionOffsets> pos)
@@ -247,8 +243,7 @@ public class ClusterManagementClient : IClusterManagementClient
     {
         var schemaClient = DoubleCachedSchemaRegistryClient.GetClient(GetSchemaConfig(schemaConfig));
         var subjectName = SchemaSubjectFromTopic(topicName);
-        var id = await schemaClient.RegisterSchemaAsync(subjectName, schema, false);
-        return id;
+        return await schemaClient.RegisterSchemaAsync(subjectName, schema, false);
     }
 
     /// <summary>
@@ -278,13 +273,11 @@ public class ClusterManagementClient : IClusterManagementClient
         var schemaClient = DoubleCachedSchemaRegistryClient.GetClient(GetSchemaConfig(schemaConfig));
         if (version != null)
         {
-            var schemaResponse = await schemaClient.GetRegisteredSchemaAsync(subject, (int)version);
-            return schemaResponse;
+            return await schemaClient.GetRegisteredSchemaAsync(subject, (int)version);
         }
         else
         {
-            var schemaResponse = await schemaClient.GetLatestSchemaAsync(subject);
-            return schemaResponse;
+            return await schemaClient.GetLatestSchemaAsync(subject);
         }
     }
 
@@ -294,8 +287,7 @@ public class ClusterManagementClient : IClusterManagementClient
         var schemaResponse = await schemaClient.GetSchemaAsync(id, null);
         // A lookup by id carries no subject or version, so an empty subject and version 0 are
         // filled in.
-        var regSchema = new RegisteredSchema("", 0, id, schemaResponse.SchemaString, schemaResponse.SchemaType, schemaResponse.References);
-        return regSchema;
+        return new RegisteredSchema("", 0, id, schemaResponse.SchemaString, schemaResponse.SchemaType, schemaResponse.References);
     }
 
     public async Task<List<string>> GetAllSchemaSubjectsAsync(KafkaClusterSchemaRegistryConfiguration schemaConfig)
@@ -303,15 +295,13 @@ public class ClusterManagementClient : IClusterManagementClient
         if (string.IsNullOrWhiteSpace(schemaConfig.SchemaRegistryUrl)) return new List<string>();
 
         var schemaClient = DoubleCachedSchemaRegistryClient.GetClient(GetSchemaConfig(schemaConfig));
-        var subjects = await schemaClient.GetAllSubjectsAsync();
-        return subjects;
+        return await schemaClient.GetAllSubjectsAsync();
     }
     
     public async Task<List<int>> GetSchemaSubjectVersionsAsync(KafkaClusterSchemaRegistryConfiguration schemaConfig, string subject)
     {
         var schemaClient = DoubleCachedSchemaRegistryClient.GetClient(GetSchemaConfig(schemaConfig));
-        var versions = await schemaClient.GetSubjectVersionsAsync(subject);
-        return versions;
+        return await schemaClient.GetSubjectVersionsAsync(subject);
     }
 
     public async Task<SchemaDataResponse?> GetSchemaDataAsync(KafkaClusterSchemaRegistryConfiguration schemaConfig, string subject,
@@ -319,19 +309,19 @@ public class ClusterManagementClient : IClusterManagementClient
     {
         var schemaClient = DoubleCachedSchemaRegistryClient.GetClient(GetSchemaConfig(schemaConfig));
 
-        Task<RegisteredSchema> resTsk;
+        Task<RegisteredSchema> schemaTask;
         if (version != null)
-            resTsk = schemaClient.GetRegisteredSchemaAsync(subject, (int)version);
+            schemaTask = schemaClient.GetRegisteredSchemaAsync(subject, (int)version);
         else
-            resTsk = schemaClient.GetLatestSchemaAsync(subject);
+            schemaTask = schemaClient.GetLatestSchemaAsync(subject);
 
         // The compatibility lookup runs alongside the schema fetch. If either one fails,
         // Task.WhenAll rethrows and no partial result is returned.
-        var compatibilityTsk = GetSchemaCompatibilityAsync(schemaConfig, subject);
+        var compatibilityTask = GetSchemaCompatibilityAsync(schemaConfig, subject);
 
-        await Task.WhenAll(resTsk, compatibilityTsk);
+        await Task.WhenAll(schemaTask, compatibilityTask);
 
-        var result = resTsk.Result;
+        var result = schemaTask.Result;
         // With a null result, no response is built and null is returned.
         if (result == null) return null;
 
@@ -342,7 +332,7 @@ public class ClusterManagementClient : IClusterManagementClient
             Version = result.Version,
             SchemaType = result.SchemaType.ToString(),
             Schema = result.SchemaString,
-            Compatibility = compatibilityTsk.Result,
+            Compatibility = compatibilityTask.Result,
             ReferencedSchemas = result.References.Select(s => new SchemaRefData()
             {
                 Subject = s.Subject,
@@ -369,8 +359,7 @@ public class ClusterManagementClient : IClusterManagementClient
     {
         // The name must match a SchemaType member exactly, including case. Enum.Parse throws
         // ArgumentException otherwise.
-        var st = Enum.Parse<SchemaType>(schemaType);
-        return new Schema(schema, st);
+        return new Schema(schema, Enum.Parse<SchemaType>(schemaType));
     }
 
     public async Task<int> CreateSchemaAsync(KafkaClusterSchemaRegistryConfiguration schemaConfig,
@@ -386,8 +375,7 @@ public class ClusterManagementClient : IClusterManagementClient
         
         var schemaClient = DoubleCachedSchemaRegistryClient.GetClient(GetSchemaConfig(schemaConfig));
         var schemaObj = MakeSchemaObject(schema, schemaType);
-        var id = await schemaClient.RegisterSchemaAsync(subject, schemaObj, false);
-        return id;
+        return await schemaClient.RegisterSchemaAsync(subject, schemaObj, false);
     }
 
     public async Task SetSchemaCompatibilityAsync(KafkaClusterSchemaRegistryConfiguration schemaConfig, string subject,
@@ -405,13 +393,11 @@ public class ClusterManagementClient : IClusterManagementClient
             // If the subject has no subject-level compatibility, the registry signals an error. In
             // that case the global setting is returned instead. Any other exception type
             // propagates.
-            var subConfig = await sr.GetCompatibilityAsync(subject);
-            return subConfig;
+            return await sr.GetCompatibilityAsync(subject);
         }
         catch (SchemaRegistryException)
         {
-            var globConfig = await sr.GetGlobalCompatibilityAsync();
-            return globConfig;
+            return await sr.GetGlobalCompatibilityAsync();
         }
     }
 
@@ -442,7 +428,7 @@ public class ClusterManagementClient : IClusterManagementClient
 
     public static SchemaRegistryConfig GetSchemaConfig(KafkaClusterSchemaRegistryConfiguration schemaConfig)
     {
-        var schemaRegistryConfig = new SchemaRegistryConfig
+        return new SchemaRegistryConfig
         {
             Url = schemaConfig.SchemaRegistryUrl,
             BasicAuthUserInfo = schemaConfig.SchemaRegistryBasicAuthUserInfo,
@@ -455,6 +441,5 @@ public class ClusterManagementClient : IClusterManagementClient
             SslKeystoreLocation = schemaConfig.SslKeystoreLocation ?? "",
             SslKeystorePassword = schemaConfig.SslKeystorePassword ?? "",
         };
-        return schemaRegistryConfig;
     }
 }

@@ -26,7 +26,7 @@ namespace KafkaMagic.Core.Connector
         /// </summary>
         public static AdminClientConfig GetAdminConfig(this KafkaClusterConfiguration config)
         {
-            var adminClientConfig = new AdminClientConfig
+            return new AdminClientConfig
             {
                 BootstrapServers = config.BootstrapServers,
                 SaslUsername = config.SaslMechanism != null && config.SaslMechanism != KafkaMagic.Core.Types.Config.SaslMechanism.Gssapi ? config.SaslUsername : null,
@@ -80,8 +80,6 @@ namespace KafkaMagic.Core.Connector
                 TopicMetadataRefreshSparse = config.TopicMetadataRefreshSparse,
                 PluginLibraryPaths = config.PluginLibraryPaths
             };
-
-            return adminClientConfig;
         }
 
         /// <summary>
@@ -96,7 +94,7 @@ namespace KafkaMagic.Core.Connector
             // hex digits.
             var groupId = string.IsNullOrWhiteSpace(config.ConsumerGroupPrefix) ? "" : config.ConsumerGroupPrefix.Trim();
 
-            var consumerConfig = new ConsumerConfig
+            return new ConsumerConfig
             {
                 GroupId = groupId + Guid.NewGuid().ToString("N"), // enforce unique consumer configuration
                 BootstrapServers = config.BootstrapServers,
@@ -172,8 +170,6 @@ namespace KafkaMagic.Core.Connector
                 TopicMetadataRefreshSparse = config.TopicMetadataRefreshSparse,
                 PluginLibraryPaths = config.PluginLibraryPaths
             };
-
-            return consumerConfig;
         }
 
         /// <summary>

@@ -32,9 +32,7 @@ namespace KafkaMagic.Core.Connector
             if (fieldValue == null)
                 return null;
 
-            var fldSchema = fld.Schema;
-
-            return GetFieldJToken(fieldValue, fldSchema);
+            return GetFieldJToken(fieldValue, fld.Schema);
         }
 
         private static JToken GetFieldJToken(object fieldValue, Schema fldSchema)
@@ -67,7 +65,7 @@ namespace KafkaMagic.Core.Connector
                 }
                 else
                 {
-                    inputSchemaType = ((LogicalSchema)fldSchema).BaseSchema.Tag;
+                    inputSchemaType = logicalSchema.BaseSchema.Tag;
                 }
             }
             switch (inputSchemaType)
@@ -205,10 +203,8 @@ namespace KafkaMagic.Core.Connector
             if (dict == null)
                 return null;
 
-            System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, object>> pairs = dict.AsEnumerable();
-
             var jo = new JObject();
-            foreach (var pair in pairs)
+            foreach (var pair in dict)
             {
                 if (pair.Value is GenericRecord recVal)
                 {

@@ -99,7 +99,7 @@ namespace KafkaMagic.Core.Connector
             {
                 // The zero magic byte and the network-order id make up the 5-byte header that
                 // registry-aware consumers read before the payload.
-                stream.WriteByte(0);
+                stream.WriteByte(Constants.MagicByte);
                 writer.Write(System.Net.IPAddress.HostToNetworkOrder(schemaId));
 
                 // Empty or null JSON produces a message that holds only the 5-byte header.
@@ -111,17 +111,17 @@ namespace KafkaMagic.Core.Connector
         }
         public byte[] SerializeMessage(NJsonSchema.JsonSchema schema, string messageJson, SubjectNameStrategyEx subjectNameStrategy, string schemaString)
         {
-            string subscription;
+            string subject;
             switch (subjectNameStrategy)
             {
                 case SubjectNameStrategyEx.Topic:
-                    subscription = $"{_topic}-value";
+                    subject = $"{_topic}-value";
                     break;
                 case SubjectNameStrategyEx.RecordName:
-                    subscription = schema.Title;
+                    subject = schema.Title;
                     break;
                 case SubjectNameStrategyEx.TopicRecordName:
-                    subscription = $"{_topic}-{schema.Title}";
+                    subject = $"{_topic}-{schema.Title}";
                     break;
                 default:
                     throw new ApplicationException($"Invalid subjectNameStrategy {subjectNameStrategy}");
@@ -131,14 +131,14 @@ namespace KafkaMagic.Core.Connector
             // existing id is returned; otherwise the schema must already be registered under that
             // subject or the lookup fails.
             if (_config.SchemaRegistry.AutoRegisterSchemas)
-                id = _schemaRegistryClient.RegisterSchemaAsync(subscription, new Schema(schemaString, null, SchemaType.Json)).Result;
+                id = _schemaRegistryClient.RegisterSchemaAsync(subject, new Schema(schemaString, null, SchemaType.Json)).Result;
             else
-                id = _schemaRegistryClient.GetSchemaIdAsync(subscription, new Schema(schemaString, EmptyReferencesList, SchemaType.Json)).Result;
+                id = _schemaRegistryClient.GetSchemaIdAsync(subject, new Schema(schemaString, EmptyReferencesList, SchemaType.Json)).Result;
 
             using (var stream = new System.IO.MemoryStream())
             using (var writer = new System.IO.BinaryWriter(stream))
             {
-                stream.WriteByte(0);
+                stream.WriteByte(Constants.MagicByte);
                 writer.Write(System.Net.IPAddress.HostToNetworkOrder(id));
                 writer.Write(Encoding.UTF8.GetBytes(messageJson));
                 return stream.ToArray();

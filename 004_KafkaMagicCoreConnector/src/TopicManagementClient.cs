@@ -68,10 +68,10 @@ namespace KafkaMagic.Core.Connector
                 {
                     foreach (var msg in messages)
                     {
-                        var rslt = ValidateMessageAgainstSchema(msg.MessageJson, schema.SchemaType, schema.SchemaString);
-                        if (!string.IsNullOrWhiteSpace(rslt))
+                        var validationError = ValidateMessageAgainstSchema(msg.MessageJson, schema.SchemaType, schema.SchemaString);
+                        if (!string.IsNullOrWhiteSpace(validationError))
                         {
-                            throw new ApplicationException("Schema validation failed: " + rslt);
+                            throw new ApplicationException("Schema validation failed: " + validationError);
                         }
                     }
                     return;
@@ -234,8 +234,7 @@ namespace KafkaMagic.Core.Connector
                 // The filter is made before the consumer, so a script that fails to compile leaves
                 // no consumer behind.
                 IMessageFilter filter = string.IsNullOrWhiteSpace(filterScript) ? null : _filterFactory.CreateFilter(filterScript);
-                var builder = new ConsumerBuilder<byte[], byte[]>(consumerConfig);
-                var consumer = builder.Build();
+                var consumer = new ConsumerBuilder<byte[], byte[]>(consumerConfig).Build();
                 consumer.Assign(new[] { topicPartitionOffset });
                 consumers.Add(bounds.PartitionId, new ConsumerBuffer
                 {
@@ -260,8 +259,7 @@ namespace KafkaMagic.Core.Connector
                 long startOffset = !ascending ? Math.Max(bounds.LowIncl!.Value, bounds.HighIncl!.Value - descendingBufferLength + 1) : bounds.LowIncl!.Value;
                 TopicPartitionOffset topicPartitionOffset = new(topic, new Partition(bounds.PartitionId), new Offset(startOffset));
 
-                var builder = new ConsumerBuilder<byte[], byte[]>(consumerConfig);
-                var consumer = builder.Build();
+                var consumer = new ConsumerBuilder<byte[], byte[]>(consumerConfig).Build();
                 consumer.Assign(new[] { topicPartitionOffset });
                 consumers.Add(bounds.PartitionId, new ConsumerBuffer
                 {
@@ -707,7 +705,7 @@ namespace KafkaMagic.Core.Connector
             byte magicByte = reader.ReadByte(); // first byte indicates whether message is encoded with schema
             // Any first byte other than 0x00 means the value has no schema header, so the whole
             // value is shown as UTF-8 text.
-            if (magicByte != 0x00)
+            if (magicByte != Constants.MagicByte)
             {
                 //// this is not encoded with schema
                 return new MessageSchemaData
@@ -992,10 +990,10 @@ namespace KafkaMagic.Core.Connector
                 }
                 else if (schema.SchemaType == SchemaType.Avro || schema.SchemaType == SchemaType.Json)
                 {
-                    string rslt = ValidateMessageAgainstSchema(context.Message, schema.SchemaType, schema.SchemaString);
-                    if (!string.IsNullOrWhiteSpace(rslt))
+                    string validationError = ValidateMessageAgainstSchema(context.Message, schema.SchemaType, schema.SchemaString);
+                    if (!string.IsNullOrWhiteSpace(validationError))
                     {
-                        throw new ApplicationException("Schema validation failed: " + rslt);
+                        throw new ApplicationException("Schema validation failed: " + validationError);
                     }
 
                     return;
@@ -1038,10 +1036,10 @@ namespace KafkaMagic.Core.Connector
                 if (context.SchemaId != null)
                 {
                     RegisteredSchema schema = _clusterMgr.GetSchemaAsync(targetConfig.SchemaRegistry!, context.SchemaId.Value).Result;
-                    string rslt = ValidateMessageAgainstSchema(context.Message, schema.SchemaType, schema.SchemaString);
-                    if (!string.IsNullOrWhiteSpace(rslt))
+                    string validationError = ValidateMessageAgainstSchema(context.Message, schema.SchemaType, schema.SchemaString);
+                    if (!string.IsNullOrWhiteSpace(validationError))
                     {
-                        throw new ApplicationException("Schema validation failed: " + rslt);
+                        throw new ApplicationException("Schema validation failed: " + validationError);
                     }
                 }
                 return;
@@ -1059,7 +1057,7 @@ namespace KafkaMagic.Core.Connector
             else if (context.SchemaId == null)
             {
                 // strip schema
-                if (context.OriginalMessageBytes[0] != 0x00)
+                if (context.OriginalMessageBytes[0] != Constants.MagicByte)
                 {
                     throw new ApplicationException("Inconsistent MagicByte in OriginalMessageBytes");
                 }
@@ -1072,7 +1070,7 @@ namespace KafkaMagic.Core.Connector
             {
                 // add schema
                 data = new byte[context.OriginalMessageBytes.Length + 5];
-                data[0] = 0x00;
+                data[0] = Constants.MagicByte;
                 // BitConverter writes host order. HostToNetworkOrder beforehand makes the 4 bytes
                 // big-endian, which matches how ParseDataUsingSchema reads them back.
                 byte[] schemaIdBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(context.SchemaId.Value));
@@ -1082,14 +1080,14 @@ namespace KafkaMagic.Core.Connector
             else
             {
                 // substitute schema
-                if (context.OriginalMessageBytes[0] != 0x00)
+                if (context.OriginalMessageBytes[0] != Constants.MagicByte)
                 {
                     throw new ApplicationException("Inconsistent MagicByte in OriginalMessageBytes");
                 }
                 // Keeps the same length and payload. Only bytes 1-4 are overwritten with the new
                 // schema id.
                 data = new byte[context.OriginalMessageBytes.Length];
-                data[0] = 0x00;
+                data[0] = Constants.MagicByte;
                 byte[] schemaIdBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(context.SchemaId.Value));
                 Array.Copy(schemaIdBytes, 0, data, 1, schemaIdBytes.Length);
                 Array.Copy(context.OriginalMessageBytes, 5, data, 5, context.OriginalMessageBytes.Length - 5);

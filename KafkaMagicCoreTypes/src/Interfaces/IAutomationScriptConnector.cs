@@ -42,7 +42,7 @@ public interface IAutomationScriptConnector
     void CreateTopicCloneCO2(bool validateOnly, string targetClusterName, string newTopicName, string sourceTopicName, string sourceClusterConfigJson, int partitions, int replicationFactor);
     void CreateTopicCloneCO3(bool validateOnly, string targetClusterConfigJson, string newTopicName, string sourceTopicName, string sourceClusterConfigJson, int partitions, int replicationFactor);
     string GetAvroSchema(bool validateOnly, string clusterName, string topicName, int? version);
-    string GetAvroSchemaCO(bool validateOnly, string schRegryConfigJson, string topicName, int? version);
+    string GetAvroSchemaCO(bool validateOnly, string schemaConfigJson, string topicName, int? version);
     string GetClusterConfig(string clusterName);
     void ReportProgress(string messageJson);
     string GetMetadata(string clusterName, string topicName);
