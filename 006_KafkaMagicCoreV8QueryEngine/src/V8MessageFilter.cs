@@ -39,10 +39,9 @@ namespace KafkaMagic.Core.V8QueryEngine
             object result;
             try
             {
-                var ctx = Utils.Json(context);
                 // The context goes in as JSON text and the raw message as a second argument; the
                 // script's return value decides keep, drop or replace.
-                result = _engine.Invoke(FilterFunctionName, ctx, context.Message);
+                result = _engine.Invoke(FilterFunctionName, Utils.Json(context), context.Message);
             }
             catch (QueryEngineException)
             {
@@ -62,9 +61,8 @@ namespace KafkaMagic.Core.V8QueryEngine
             if (result == null)
                 return null;
 
-            if (result is bool)
+            if (result is bool boolResult)
             {
-                var boolResult = (bool)result;
                 if (boolResult == false)
                     return null;
 
@@ -73,11 +71,11 @@ namespace KafkaMagic.Core.V8QueryEngine
 
             // A string result is taken as a serialized Context replacing the original; text that
             // fails to parse is reported as a wrong return type.
-            if (result is string)
+            if (result is string resultJson)
             {
                 try
                 {
-                    return Utils.ParseContext((string)result);
+                    return Utils.ParseContext(resultJson);
                 }
                 catch (Exception ex)
                 {

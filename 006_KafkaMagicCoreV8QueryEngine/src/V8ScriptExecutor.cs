@@ -41,10 +41,10 @@ namespace KafkaMagic.Core.V8QueryEngine
             // stage the assignment, then call an existing V8 wrapper that
             // executes a script within the context of an object
             _scriptConnector.CancellationToken = workCancellationToken;
-            var stdoutText = _engine.Invoke(ScriptExecuteFunctionName, _scriptConnector, validateOnly, workCancellationToken);
+            var result = _engine.Invoke(ScriptExecuteFunctionName, _scriptConnector, validateOnly, workCancellationToken);
 
             // A null or undefined script result yields null instead of an empty string.
-            return stdoutText?.ToString();
+            return result?.ToString();
         }
 
         public void Dispose()
