@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using System;
 using System.Net;
 using KafkaMagic.Core.UiApi;
+using KafkaMagic.Core.UiApi.Model;
 using Microsoft.Extensions.Configuration;
 using System.Runtime.InteropServices;
 using System.IO;
@@ -77,9 +78,9 @@ try
 
     // The KMAGIC_ prefix is stripped, so KMAGIC_CONFIG_PORT is read as CONFIG_PORT. Added after
     // the builder's own sources, so these values take precedence.
-    builder.Configuration.AddEnvironmentVariables(prefix: "KMAGIC_");
+    builder.Configuration.AddEnvironmentVariables(prefix: EnvironmentVariables.PREFIX);
 
-    if (int.TryParse(builder.Configuration["CONFIG_PORT"], out int configPort))
+    if (int.TryParse(builder.Configuration[EnvironmentVariables.ConfigPortNumber], out int configPort))
     {
         port = configPort;
         builder.WebHost.UseKestrel((context, options) =>
@@ -98,7 +99,7 @@ catch (Exception exception)
     var appWithErrors = builder.Build();
     var loggerWithErrors = (ILogger<Startup>)appWithErrors.Services.GetService(typeof(ILogger<Startup>));
 
-    loggerWithErrors.LogInformation("KafkaMagic Version: {version}", "4.0.1.138");
+    loggerWithErrors.LogInformation("KafkaMagic Version: {version}", BranchConfig.Version);
     loggerWithErrors.LogInformation("KafkaMagic config errors: {ex}", exception.ToString());
     loggerWithErrors.LogInformation("KafkaMagic WebRootPath {path}", builder.Environment.WebRootPath);
     loggerWithErrors.LogInformation("KafkaMagic Physical location {path}", AppDomain.CurrentDomain.BaseDirectory);
@@ -109,7 +110,7 @@ catch (Exception exception)
 
 var app = builder.Build();
 var logger = (ILogger<Startup>)app.Services.GetService(typeof(ILogger<Startup>));
-logger.LogInformation("KafkaMagic Version: {version}", "4.0.1.138");
+logger.LogInformation("KafkaMagic Version: {version}", BranchConfig.Version);
 logger.LogInformation("KafkaMagic WebRootPath {path}", builder.Environment.WebRootPath);
 logger.LogInformation("KafkaMagic Physical location {path}", AppDomain.CurrentDomain.BaseDirectory);
 logger.LogInformation("KafkaMagic AppContext.BaseDir {path}", AppContext.BaseDirectory);
@@ -118,9 +119,9 @@ logger.LogInformation("KafkaMagic Launched from {path}", Environment.CurrentDire
 //Configure application request pipeline
 startup.Configure(app, builder.Environment);
 
-string sStartValue = builder.Configuration["START_BROWSER"];
+string startBrowser = builder.Configuration[EnvironmentVariables.StartBrowser];
 
-if ("true".Equals(sStartValue, StringComparison.OrdinalIgnoreCase))
+if ("true".Equals(startBrowser, StringComparison.OrdinalIgnoreCase))
 {
     // The "N" format appends 32 hex digits without dashes, giving a distinct URL on every launch.
     var url = $"http://localhost:{port}/?{Guid.NewGuid():N}";

@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
 using Microsoft.AspNetCore.Authorization;
+using KafkaMagic.Core.UiApi.Model;
 using KafkaMagic.Core.UiApi.Model.Storage;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
@@ -112,13 +113,13 @@ namespace KafkaMagic.Core.UiApi
         private void ConfigureClusterConfigProvider(IServiceCollection services)
         {
             //read section with customization for specific db storage config
-            var storageType = Configuration["CONFIG_STORE_TYPE"];
+            var storageType = Configuration[EnvironmentVariables.ConfigStoreType];
             // An empty or missing store type falls back to "memory".
             if(string.IsNullOrWhiteSpace(storageType))
             {
-                storageType = "memory";
+                storageType = ClusterConfigurationStores.InMemory;
             }
-            var storageConnectionString = Configuration["CONFIG_STORE_CONNECTION"];
+            var storageConnectionString = Configuration[EnvironmentVariables.ConfigStoreConnectionString];
             // Default file location: on macOS a folder under Library/Logs that is created if
             // absent; elsewhere a file relative to the working directory.
             if (string.IsNullOrWhiteSpace(storageConnectionString))
@@ -126,9 +127,9 @@ namespace KafkaMagic.Core.UiApi
                 if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX))
                 {
                     var pathToUserAppDataFolder = System.IO.Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)).FullName;
-                    var AppfolderPath = System.IO.Path.Combine(pathToUserAppDataFolder, "Library/Logs/KafkaMagicDb");
-                    System.IO.Directory.CreateDirectory(AppfolderPath);
-                    var filePath = System.IO.Path.Combine(AppfolderPath, "KafkaMagicConfig.db");
+                    var appFolderPath = System.IO.Path.Combine(pathToUserAppDataFolder, "Library/Logs/KafkaMagicDb");
+                    System.IO.Directory.CreateDirectory(appFolderPath);
+                    var filePath = System.IO.Path.Combine(appFolderPath, "KafkaMagicConfig.db");
                     storageConnectionString = "Data Source=" + filePath + ";";
                 }
                 else
@@ -138,21 +139,21 @@ namespace KafkaMagic.Core.UiApi
             }
             // The "memory" type overrides any connection string, including the default file path
             // built above.
-            if (storageType.Equals("memory", StringComparison.OrdinalIgnoreCase))
+            if (storageType.Equals(ClusterConfigurationStores.InMemory, StringComparison.OrdinalIgnoreCase))
             {
                 storageConnectionString = "DataSource=:memory:";                            //use well-known in-memory storage 
             }
-            if(string.IsNullOrWhiteSpace(storageConnectionString) && storageType.Equals("file", StringComparison.OrdinalIgnoreCase))
+            if(string.IsNullOrWhiteSpace(storageConnectionString) && storageType.Equals(ClusterConfigurationStores.File, StringComparison.OrdinalIgnoreCase))
             {
-                var entryName = "KMAGIC_" + "CONFIG_STORE_TYPE";
-                var csName = "KMAGIC_" + "CONFIG_STORE_CONNECTION";
+                var entryName = EnvironmentVariables.PREFIX + EnvironmentVariables.ConfigStoreType;
+                var csName = EnvironmentVariables.PREFIX + EnvironmentVariables.ConfigStoreConnectionString;
                 throw new ApplicationException($"{csName} is required for provided {entryName} value.");
             }
             var cfgStorageConfig = new ConfigStorageConfiguration() 
             { 
               DbStorageType = storageType,
               DbConnectionString = storageConnectionString,
-              ConfigEncryptionKey = CreateKeyFromString(Configuration["CONFIG_ENCRYPTION_KEY"])
+              ConfigEncryptionKey = CreateKeyFromString(Configuration[EnvironmentVariables.ConfigEncryptionKey])
             };
             services.AddSingleton(cfgStorageConfig);
 
@@ -167,7 +168,7 @@ namespace KafkaMagic.Core.UiApi
 
             // Only "memory" and "file" are accepted, case-insensitively; any other value stops
             // startup.
-            if (storageType.Equals("memory", StringComparison.OrdinalIgnoreCase) || storageType.Equals("file", StringComparison.OrdinalIgnoreCase))
+            if (storageType.Equals(ClusterConfigurationStores.InMemory, StringComparison.OrdinalIgnoreCase) || storageType.Equals(ClusterConfigurationStores.File, StringComparison.OrdinalIgnoreCase))
             {
                 // Runs during registration, before the host is built, so the schema exists before
                 // any provider is resolved.
@@ -193,14 +194,14 @@ namespace KafkaMagic.Core.UiApi
 
             // 32 * 8 = 256 bits, giving a 256 / 8 = 32-byte array.
             var bits = 32 * 8;
-            var KeyBytes = new byte[bits / 8];
+            var keyBytes = new byte[bits / 8];
             using (System.Security.Cryptography.SHA512 sha512 = System.Security.Cryptography.SHA512.Create())
             {
                 // SHA-512 produces 64 bytes; only the first 32 are copied.
                 Buffer.BlockCopy(sha512.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key)),
-                                 0, KeyBytes, 0, (int)(bits / 8));
+                                 0, keyBytes, 0, bits / 8);
             }
-            return KeyBytes;
+            return keyBytes;
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
@@ -237,7 +238,7 @@ namespace KafkaMagic.Core.UiApi
         /// </summary>
         private static void EnsureConfigDatabaseCreated(ConfigStorageConfiguration storageConfiguration)
         {
-            if (storageConfiguration.DbStorageType.Equals("memory", StringComparison.OrdinalIgnoreCase))
+            if (storageConfiguration.DbStorageType.Equals(ClusterConfigurationStores.InMemory, StringComparison.OrdinalIgnoreCase))
             {
                 // An in-memory SQLite database exists only while a connection to it stays open.
                 // This connection is kept on the configuration object so the data outlives each

@@ -45,12 +45,12 @@ namespace KafkaMagic.Core.UiApi.Controllers
             _taskQueue = taskQueue;
             _logger = loggerFactory.CreateLogger<AutomationScriptController>();
             _maxResultsInStorage = 5;
-            double tom;
+            double timeoutSeconds;
             // A missing, non-numeric, zero or negative setting falls back to 30 minutes. For
             // example, "90" gives 90 seconds.
-            if (Double.TryParse(config["SCRIPT_TIMEOUT_SEC"], out tom) && tom > 0)
+            if (Double.TryParse(config["SCRIPT_TIMEOUT_SEC"], out timeoutSeconds) && timeoutSeconds > 0)
             {
-                _scriptTimeout = TimeSpan.FromSeconds(tom);
+                _scriptTimeout = TimeSpan.FromSeconds(timeoutSeconds);
             }
             else  _scriptTimeout = TimeSpan.FromMinutes(30);
         }

@@ -33,8 +33,8 @@ namespace KafkaMagic.Core.UiApi.Controllers
         [Route("api/clusterconfig/getlist")]
         public async Task<OperationResponse<IEnumerable<ObjectTreeNode>>> GetClusterConfigurationItems()
         {
-            var foo = await _configProvider.GetClusterConfigurationItemsAsync(_storeId);
-            var list = foo?.Select(i => new ObjectTreeNode() { Id = i.ClusterId, ClusterId = i.ClusterId, Label = i.ClusterName, Data = i, Type = "Cluster" }).ToList();
+            var items = await _configProvider.GetClusterConfigurationItemsAsync(_storeId);
+            var list = items?.Select(i => new ObjectTreeNode() { Id = i.ClusterId, ClusterId = i.ClusterId, Label = i.ClusterName, Data = i, Type = "Cluster" }).ToList();
 
             return new OperationResponse<IEnumerable<ObjectTreeNode>>()
             { 
@@ -50,31 +50,31 @@ namespace KafkaMagic.Core.UiApi.Controllers
             if (string.IsNullOrWhiteSpace(request.ClusterId))
                 throw new ArgumentNullException("ClusterId");
 
-            var foo = await _configProvider.GetConfigurationAsync(_storeId, request.ClusterId);
+            var config = await _configProvider.GetConfigurationAsync(_storeId, request.ClusterId);
 
-            if(foo==null)
+            if(config==null)
                 return new OperationResponse<KafkaClusterConfiguration>()
                 {
                     Errors = new List<string>() { "Cluster not found in the configuration store." },
                     Status = OperationStatus.Error
                 };
 
-            HidePasswords(foo);
+            HidePasswords(config);
 
             return new OperationResponse<KafkaClusterConfiguration>()
             {
-                Data = foo,
+                Data = config,
                 Status = OperationStatus.Success
             };
         }
 
-        private void HidePasswords(KafkaClusterConfiguration res)
+        private void HidePasswords(KafkaClusterConfiguration config)
         {
-            res.SslKeyPassword = HidePasswordInfo("Ssl Key Password", res.SslKeyPassword);
-            res.SslKeystorePassword = HidePasswordInfo("Ssl Keystore Password", res.SslKeystorePassword);
-            res.SaslPassword = HidePasswordInfo("Sasl Password", res.SaslPassword);
-            if (res.SchemaRegistry != null)
-                res.SchemaRegistry.SchemaRegistryBasicAuthUserInfo = HidePasswordInfo("Basic Auth User Info", res.SchemaRegistry.SchemaRegistryBasicAuthUserInfo);
+            config.SslKeyPassword = HidePasswordInfo("Ssl Key Password", config.SslKeyPassword);
+            config.SslKeystorePassword = HidePasswordInfo("Ssl Keystore Password", config.SslKeystorePassword);
+            config.SaslPassword = HidePasswordInfo("Sasl Password", config.SaslPassword);
+            if (config.SchemaRegistry != null)
+                config.SchemaRegistry.SchemaRegistryBasicAuthUserInfo = HidePasswordInfo("Basic Auth User Info", config.SchemaRegistry.SchemaRegistryBasicAuthUserInfo);
         }
 
         private string HidePasswordInfo(string fldName, string pwd)
@@ -107,11 +107,11 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 //restore original passwords if changed are being hidden
                 await RestorePasswordsAsync(request.Configuration);
 
-                var foo = await _configProvider.SaveConfigurationAsync(_storeId, request.Configuration);
+                var savedConfig = await _configProvider.SaveConfigurationAsync(_storeId, request.Configuration);
 
                 return new OperationResponse<KafkaClusterConfiguration>()
                 {
-                    Data = foo,
+                    Data = savedConfig,
                     Status = OperationStatus.Success
                 };
             }
@@ -157,11 +157,11 @@ namespace KafkaMagic.Core.UiApi.Controllers
             if (string.IsNullOrWhiteSpace(request.ClusterId))
                 throw new ArgumentNullException("ClusterId");
 
-            var foo = await _configProvider.DeleteConfigurationAsync(_storeId, request.ClusterId);
+            var deleted = await _configProvider.DeleteConfigurationAsync(_storeId, request.ClusterId);
 
             return new OperationResponse<bool>()
             { 
-                Data = foo,
+                Data = deleted,
                 Status = OperationStatus.Success
             };
         }

@@ -156,8 +156,8 @@ public class SchemaManagementController : ControllerBase
 
             // request.Version is passed through unchecked, so which version is returned when it is
             // unset depends on the client.
-            var list = await _mgmtClient.GetSchemaDataAsync(config.SchemaRegistry, request.Subject, request.Version);
-            if (list == null)
+            var schemaData = await _mgmtClient.GetSchemaDataAsync(config.SchemaRegistry, request.Subject, request.Version);
+            if (schemaData == null)
             {
                 return new OperationResponse<SchemaDataResponse>()
                 {
@@ -169,7 +169,7 @@ public class SchemaManagementController : ControllerBase
             return new OperationResponse<SchemaDataResponse>()
             {
                 Status = OperationStatus.Success,
-                Data = list
+                Data = schemaData
             };
         }
         catch (Exception ex)

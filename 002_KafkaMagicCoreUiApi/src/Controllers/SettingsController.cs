@@ -35,34 +35,34 @@ namespace KafkaMagic.Core.UiApi.Controllers
         {
             // Each type file is read on its own so one missing resource blanks only that field,
             // not the whole response.
-            string lib_es5ts;
+            string javaScriptTypes;
             try
             {
-                lib_es5ts = _filesProvider.ReadFileAsResource("lib.es5.d.ts");
+                javaScriptTypes = _filesProvider.ReadFileAsResource("lib.es5.d.ts");
             }
             catch
             {
-                lib_es5ts = "";
+                javaScriptTypes = "";
             }
 
-            string dts;
+            string scriptTypes;
             try
             {
-                dts = _filesProvider.ReadFileAsResource("ScriptEditorTypes.d.ts");
+                scriptTypes = _filesProvider.ReadFileAsResource("ScriptEditorTypes.d.ts");
             }
             catch
             {
-                dts = "";
+                scriptTypes = "";
             }
 
-            string qdts;
+            string queryTypes;
             try
             {
-                qdts = _filesProvider.ReadFileAsResource("QueryEditorTypes.d.ts");
+                queryTypes = _filesProvider.ReadFileAsResource("QueryEditorTypes.d.ts");
             }
             catch
             {
-                qdts = "";
+                queryTypes = "";
             }
 
             // A missing or unparsable value leaves the flag false, so deletion stays off unless
@@ -76,9 +76,9 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 AllowSchemaDelete = allowSchemaDelete,
                 AccountUrls = new AccountServerUrls(),
                 Urls = new DataProviderApiUrls(),
-                JavaScriptTypes = lib_es5ts,
-                QueryTypes = qdts,
-                ScriptTypes = dts,
+                JavaScriptTypes = javaScriptTypes,
+                QueryTypes = queryTypes,
+                ScriptTypes = scriptTypes,
             };
         }
 
@@ -88,11 +88,10 @@ namespace KafkaMagic.Core.UiApi.Controllers
         {
             // The host is a template placeholder that must be replaced before deployment, or every
             // fetch fails and the fallback below is returned.
-            var url = "{{parameters.publicWebsiteHost}}/files/version.json";
+            var url = $"{BranchConfig.PublicHost}/files/version.json";
             try
             {
-                var content = await _infoService.GetFileContent(url);
-                return content;
+                return await _infoService.GetFileContent(url);
             }
             catch 
             {
@@ -111,7 +110,7 @@ namespace KafkaMagic.Core.UiApi.Controllers
 
         private async Task<InfoFilesContent> GetInfoFiles()
         {
-            var url = "{{parameters.publicWebsiteHost}}/files/info.json";
+            var url = $"{BranchConfig.PublicHost}/files/info.json";
             InfoFilesJson infoFiles = null;
             // Stays null when the index fetch or parse fails; the helpers below then receive null
             // lists and a null version.
@@ -123,7 +122,7 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 
                 // The version used to pick matching snippets is fixed here, not read from the
                 // running assembly.
-                currentVersion = new Version("4.0.1.138");
+                currentVersion = new Version(BranchConfig.Version);
             }
             catch {}
 
@@ -180,7 +179,7 @@ namespace KafkaMagic.Core.UiApi.Controllers
             var url = InfoFilesJson.GetFilePath(fileDescrs, currentVersion);
             if (!string.IsNullOrWhiteSpace(url))
             {
-                url = "{{parameters.publicWebsiteHost}}/" + url;
+                url = BranchConfig.PublicHost + "/" + url;
                 return await _infoService.GetFileContent(url);
             }
 

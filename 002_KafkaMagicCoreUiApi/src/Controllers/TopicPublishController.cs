@@ -62,7 +62,7 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 // response instead of an exception.
                 var messages = _jMsgConverter.ParseMessageData(request);
 
-                var query = new PublishRequest
+                var publishRequest = new PublishRequest
                 {
                     ValidateOnly = request.ValidateOnly,
                     UseSchema = !string.IsNullOrWhiteSpace(request.UseSchema),
@@ -78,7 +78,7 @@ namespace KafkaMagic.Core.UiApi.Controllers
                     Topic = request.Topic,
                 };
 
-                await _publisher.PublishMessagesAsync(config, query, messages);
+                await _publisher.PublishMessagesAsync(config, publishRequest, messages);
 
                 return new OperationResponse<bool>
                 {

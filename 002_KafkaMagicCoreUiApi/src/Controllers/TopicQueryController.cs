@@ -74,9 +74,9 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 // This value goes in the stop-timestamp position, one day past now, so every
                 // partition's range reaches its current end. The trailing true always requests
                 // progress calculation for this read-only lookup.
-                DateTimeOffset ttl = DateTimeOffset.UtcNow.AddDays(1);
+                DateTimeOffset stopTimestamp = DateTimeOffset.UtcNow.AddDays(1);
 
-                List<SearchBoundaries> bounds = await _topicMgr.GetTopicBoundariesAsync(config, request.Topic, request.Partitions, request.StartTimestamp, ttl, true, requestCancellationToken);
+                List<SearchBoundaries> bounds = await _topicMgr.GetTopicBoundariesAsync(config, request.Topic, request.Partitions, request.StartTimestamp, stopTimestamp, true, requestCancellationToken);
 
                 return new OperationResponse<List<SearchBoundaries>>()
                 {
@@ -104,11 +104,11 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 ValidateRequest(request);
 
                 // Clear old results based on age and/or size limit per Store. 
-                TimeSpan? MaxStorage = _storageConfig.MaxTimeInStorageSec.HasValue ? TimeSpan.FromSeconds(_storageConfig.MaxTimeInStorageSec.Value) : (TimeSpan?)null;
+                TimeSpan? maxStorageTime = _storageConfig.MaxTimeInStorageSec.HasValue ? TimeSpan.FromSeconds(_storageConfig.MaxTimeInStorageSec.Value) : null;
                 // Old results are pruned on every start, before the new work item is added, so
                 // this cleanup cannot remove the item this request creates. A null age limit
                 // leaves pruning to the count limit alone.
-                await _resultStorage.ClearResults(storeId: _storeId, MaxStorage, _storageConfig.MaxResultsInStorage);
+                await _resultStorage.ClearResults(storeId: _storeId, maxStorageTime, _storageConfig.MaxResultsInStorage);
 
                 // Get configuration from cluster id
                 KafkaClusterConfiguration config = await _configProvider.GetConfigurationAsync(_storeId, request.ClusterId);
@@ -218,8 +218,8 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 }
 
                 // Clear old results based on age and/or size limit per Store. 
-                TimeSpan? MaxStorage = _storageConfig.MaxTimeInStorageSec.HasValue ? TimeSpan.FromSeconds(_storageConfig.MaxTimeInStorageSec.Value) : (TimeSpan?)null;
-                await _resultStorage.ClearResults(storeId: _storeId, MaxStorage, _storageConfig.MaxResultsInStorage);
+                TimeSpan? maxStorageTime = _storageConfig.MaxTimeInStorageSec.HasValue ? TimeSpan.FromSeconds(_storageConfig.MaxTimeInStorageSec.Value) : null;
+                await _resultStorage.ClearResults(storeId: _storeId, maxStorageTime, _storageConfig.MaxResultsInStorage);
 
                 // Get configuration from cluster id
                 KafkaClusterConfiguration config = await _configProvider.GetConfigurationAsync(_storeId, request.ClusterId);
@@ -416,7 +416,7 @@ namespace KafkaMagic.Core.UiApi.Controllers
         {
             // The "N" format gives 32 hex digits without hyphens, and callers use this value as
             // the WorkId in every later request.
-            var workDescriptor = new QueryWorkDescriptor()
+            return new QueryWorkDescriptor()
             {
                 WorkId = Guid.NewGuid().ToString("N"),
                 ClusterId = request.ClusterId,
@@ -449,14 +449,14 @@ namespace KafkaMagic.Core.UiApi.Controllers
                             workCancellationToken
                             );
                     }
-                    catch (ValidationException r)
+                    catch (ValidationException validationException)
                     {
                         // Validation failures are reported as a Warning rather than an Error and
                         // logged only at debug level. Callers polling the results can tell a
                         // rejected filter from a failed read.
                         work.Status = OperationStatus.Warning;
-                        work.Exception = r.Message;
-                        _logger.LogDebug(r, $"Warning executing topic query work item {work?.WorkId}.");
+                        work.Exception = validationException.Message;
+                        _logger.LogDebug(validationException, $"Warning executing topic query work item {work?.WorkId}.");
                     }
                     catch (Exception ex)
                     {
@@ -484,8 +484,6 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 },
 
             };
-
-            return workDescriptor;
         }
 
         private MoverWorkDescriptor CreateMoverWorkItem(
@@ -494,7 +492,7 @@ namespace KafkaMagic.Core.UiApi.Controllers
                     KafkaClusterConfiguration targetConfig,
                     List<SearchBoundaries> bounds)
         {
-            var workDescriptor = new MoverWorkDescriptor()
+            return new MoverWorkDescriptor()
             {
                 WorkId = Guid.NewGuid().ToString("N"),
                 ClusterId = request.ClusterId,
@@ -602,8 +600,6 @@ namespace KafkaMagic.Core.UiApi.Controllers
                 },
 
             };
-
-            return workDescriptor;
         }
 
         #region validations

@@ -56,8 +56,7 @@ namespace KafkaMagic.Core.UiApi.Logic
         {
             // The key is "key" + storeId + "~" + workId, e.g. store "s1" and work "w9" give
             // "keys1~w9".
-            var storeKey = GetStoreKey(storeId);
-            return storeKey + workId;
+            return GetStoreKey(storeId) + workId;
         }
 
         private static string GetStoreKey(string storeId) { return $"key{storeId}~"; }
@@ -90,13 +89,13 @@ namespace KafkaMagic.Core.UiApi.Logic
 
                 // Materialised before removal so the dictionary is not changed while the query is
                 // still reading it.
-                var itemKeys = itemsToDelete.ToList();
+                var items = itemsToDelete.ToList();
                 // Returns false when nothing qualified, so callers can tell whether anything was
                 // cleared.
-                if (!itemKeys.Any())
+                if (!items.Any())
                     return Task.FromResult(false);
 
-                foreach (var item in itemKeys)
+                foreach (var item in items)
                     _workItems.TryRemove(item.Key, out _);
 
                 return Task.FromResult(true);

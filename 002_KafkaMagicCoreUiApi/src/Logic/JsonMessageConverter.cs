@@ -21,8 +21,7 @@ namespace KafkaMagic.Core.UiApi.Logic
             // With neither flag set the data is passed through unparsed as a single message.
             if (!request.MultiMessage && !request.UseContext)
             {
-                var msg = new PublishMessage { MessageJson = request.Data };
-                return new PublishMessage[] { msg };
+                return new PublishMessage[] { new PublishMessage { MessageJson = request.Data } };
             }
 
             var jToken = JToken.Parse(request.Data);

@@ -60,15 +60,13 @@ public class RelationalDatabaseClusterConfigProvider : IClusterConfigProvider
                 // row that fails to decrypt or parse makes the whole listing throw.
                 var jo = JObject.Parse(config);
 
-                var configItem = new KafkaClusterConfigItem
+                return new KafkaClusterConfigItem
                 {
                     ClusterId = (string)jo["ClusterId"],
                     ClusterName = (string)jo["ClusterName"],
                     BootstrapServers = (string)jo["BootstrapServers"],
                     SchemaRegistryUrl = (string)jo.SelectToken("SchemaRegistry.SchemaRegistryUrl")
                 };
-
-                return configItem;
             })
             .Where(c => c != null)
             .ToList();
