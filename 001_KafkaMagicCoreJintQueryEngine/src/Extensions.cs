@@ -44,8 +44,8 @@ namespace KafkaMagic.Core.JintQueryEngine
             // Immutable binding: scripts cannot reassign setTimeout.
             setTimeoutEnvironmentRecord.CreateImmutableBinding("setTimeout");
             setTimeoutEnvironmentRecord.InitializeImmutableBinding("setTimeout", new DelegateWrapper(jintEngine, timeout));
-            var setEnvironmentRecord = new LexicalEnvironment(setTimeoutEnvironmentRecord, jintEngine.GlobalEnvironment);
-            jintEngine.EnterExecutionContext(setEnvironmentRecord, setEnvironmentRecord, JsValue.Null);
+            var setTimeoutEnvironment = new LexicalEnvironment(setTimeoutEnvironmentRecord, jintEngine.GlobalEnvironment);
+            jintEngine.EnterExecutionContext(setTimeoutEnvironment, setTimeoutEnvironment, JsValue.Null);
 
             return jintEngine;
         }

@@ -23,11 +23,11 @@ namespace KafkaMagic.Core.JintQueryEngine
 
         public string ExecuteScript(string script, bool validateOnly, CancellationToken workCancellationToken)
         {
-            var scriptCollection = Utils.CreateAutomationScript(script, _scriptWrapper, ScriptExecuteFunctionName);
+            var scriptString = Utils.CreateAutomationScript(script, _scriptWrapper, ScriptExecuteFunctionName);
             
             // Runs on the engine kept across calls, so declarations from earlier scripts stay in
             // scope.
-            _engine.Execute(scriptCollection);
+            _engine.Execute(scriptString);
 
             // Set before invoking so connector calls made by the script can observe cancellation.
             _scriptConnector.CancellationToken = workCancellationToken;
