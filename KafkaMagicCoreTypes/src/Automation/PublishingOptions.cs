@@ -1,10 +1,10 @@
 namespace KafkaMagic.Core.Types.Automation
 {
+    /// <summary>
+    /// Every option is nullable, so an unset value is left to the publishing code to default.
+    /// </summary>
     public class PublishingOptions
     {
-        /// <summary>
-        /// Every option is nullable, so an unset value is left to the publishing code to default.
-        /// </summary>
         public int? SchemaId { get; set; }
         public string? SchemaSubject { get; set; }
         public string? SubjectNameStrategy { get; set; }

@@ -6,9 +6,9 @@ namespace KafkaMagic.Core.Types.Config;
 /// </summary>
 public enum AuthCredentialsSource
 {
+    UserInfo,
     /// <summary>
     /// SaslInherit reuses the broker SASL credentials for the schema registry.
     /// </summary>
-    UserInfo,
     SaslInherit
 }

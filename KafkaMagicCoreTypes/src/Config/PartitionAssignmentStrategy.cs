@@ -1,10 +1,10 @@
 namespace KafkaMagic.Core.Types.Config;
 
+/// <summary>
+/// Strategy the consumer group uses to spread partitions.
+/// </summary>
 public enum PartitionAssignmentStrategy
 {
-    /// <summary>
-    /// Strategy the consumer group uses to spread partitions.
-    /// </summary>
     Range,
     RoundRobin
 }

@@ -6,11 +6,11 @@ namespace KafkaMagic.Core.Types.Config;
 /// </summary>
 public enum SecurityProtocol
 {
+    Plaintext,
+    Ssl,
     /// <summary>
     /// The Sasl values combine SASL authentication with plain or TLS transport.
     /// </summary>
-    Plaintext,
-    Ssl,
     SaslPlaintext,
     SaslSsl
 }

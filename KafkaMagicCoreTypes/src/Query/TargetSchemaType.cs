@@ -1,10 +1,10 @@
 namespace KafkaMagic.Core.Types.Query;
 
+/// <summary>
+/// Source of the schema for serialization: none, the message context, a subject or an id.
+/// </summary>
 public enum TargetSchemaType
 {
-    /// <summary>
-    /// Source of the schema for serialization: none, the message context, a subject or an id.
-    /// </summary>
     None,
     Context,
     Subject,
